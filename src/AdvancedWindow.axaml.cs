@@ -1,0 +1,877 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Avalonia.Controls;
+using Avalonia.Controls.Documents;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Launcher.Controls;
+
+namespace Launcher
+{
+  public partial class AdvancedWindow : LauncherWindow
+  {
+    private bool m_Closed;
+    private const double RowMinHeight = 38.0;
+    private const double ComboBoxWidth = 136.0;
+    private const double ControlColumnWidth = 138.0;
+    private static readonly IBrush TextBrush = Brush.Parse("#FFD9DAE3");
+    private static readonly IBrush MutedBrush = Brush.Parse("#FFADAFC0");
+    private static readonly IBrush GoodBrush = Brush.Parse("#4eff00");
+    private static readonly IBrush BadBrush = Brush.Parse("#e03364");
+    private readonly List<AdvancedWindow.SettingRow> settingRows = new List<AdvancedWindow.SettingRow>();
+    private string clientVersion;
+    private string clientExe;
+    private int? tdrStored;
+    private PageFileState pageFile;
+
+    public AdvancedWindow()
+    {
+      this.InitializeComponent(true);
+      this.InitLauncherWindow(this.MainCanvas);
+      this.TdrSlider.ValueChanged += (EventHandler<Avalonia.Controls.Primitives.RangeBaseValueChangedEventArgs>) ((sender, e) => this.UpdateTdrControls());
+      this.PageFileSlider.ValueChanged += (EventHandler<Avalonia.Controls.Primitives.RangeBaseValueChangedEventArgs>) ((sender, e) => this.UpdatePageFileControls());
+      // On Windows all tabs stay; elsewhere the Windows and Diagnostics tabs and the reinstall row
+      // are hidden.
+      if (OS.IsWindows)
+        return;
+      this.WindowsTab.IsVisible = false;
+      this.DiagnosticsTab.IsVisible = false;
+      this.ReinstallRow.IsVisible = false;
+    }
+
+    private void Grid_Loaded(object sender, RoutedEventArgs e)
+    {
+      try
+      {
+        string exeFullPath = GameInstall.GetExeFullPath();
+        this.clientExe = Launcher.AdvancedWindow.GameRelativePath(exeFullPath);
+        this.clientVersion = GameRegistry.ClientVersion();
+      }
+      catch (Exception ex)
+      {
+        Log.Write("Advanced: client version: " + ex.Message);
+        this.clientVersion = (string) null;
+      }
+      Log.Write("Advanced: client " + this.clientExe + " " + (this.clientVersion ?? "(version unknown)"));
+      foreach (GameSetting all in AdvancedSettings.All)
+      {
+        // Off Windows, Windows-only settings and the Windows and Diagnostics tabs are left out,
+        // matching the tabs hidden in the constructor.
+        if (OS.IsWindows || !all.WindowsOnly && all.Tab != AdvancedTab.Windows && all.Tab != AdvancedTab.Diagnostics)
+          this.AddSettingRow(this.TabPanel(all.Tab), all);
+      }
+      if (OS.IsWindows)
+      {
+        Log.Write("Advanced: TDR");
+        this.LoadTdr();
+        Log.Write("Advanced: page file");
+        this.LoadPageFile();
+        Log.Write("Advanced: diagnostics");
+        this.LoadDiagnostics();
+      }
+      Log.Write("Advanced: loaded");
+    }
+
+    protected override void OnClosed(EventArgs e)
+    {
+      this.m_Closed = true;
+      base.OnClosed(e);
+    }
+
+    private void Tab_Checked(object sender, RoutedEventArgs e)
+    {
+      // IsCheckedChanged fires while the XAML is still loading, before all named panels exist, so
+      // the handler waits until every scroll viewer is set.
+      if (this.GameScroll == null || this.WindowsScroll == null || (this.DiagnosticsScroll == null || this.LauncherScroll == null))
+        return;
+      Log.Write("Advanced: tab " + (sender as Control)?.Name);
+      // Exactly one radio button in the group is checked, so exactly one panel ends up visible.
+      this.GameScroll.IsVisible = this.GameTab.IsChecked.GetValueOrDefault();
+      this.WindowsScroll.IsVisible = this.WindowsTab.IsChecked.GetValueOrDefault();
+      this.DiagnosticsScroll.IsVisible = this.DiagnosticsTab.IsChecked.GetValueOrDefault();
+      this.LauncherScroll.IsVisible = this.LauncherTab.IsChecked.GetValueOrDefault();
+    }
+
+    private string ClientMissingReason()
+    {
+      // Builds the tooltip text for per-version rows: a missing executable is reported first,
+      // otherwise the version could not be read.
+      return !File.Exists(GameInstall.GetExeFullPath()) ? GameInstall.ExeName + " not found" : "Game version unknown";
+    }
+
+    private Panel TabPanel(AdvancedTab tab)
+    {
+      switch (tab)
+      {
+        case AdvancedTab.Windows:
+          return (Panel) this.WindowsPanel;
+        case AdvancedTab.Diagnostics:
+          return (Panel) this.DiagnosticsPanel;
+        case AdvancedTab.Launcher:
+          return (Panel) this.LauncherPanel;
+        default:
+          return (Panel) this.GamePanel;
+      }
+    }
+
+    private void AddSettingRow(Panel panel, GameSetting setting)
+    {
+      Control control;
+      AdvancedWindow.SettingRow row = new AdvancedWindow.SettingRow()
+      {
+        Setting = setting
+      };
+      // Per-version settings need a known client version to address their storage; without one the
+      // row shows the default and is disabled, and Save skips it.
+      bool available = setting.Scope != GameValueScope.PerVersion || this.clientVersion != null;
+      int resolved = setting.Default;
+      bool flag = false;
+      if (available)
+      {
+        try
+        {
+          flag = GameRegistry.TryReadDword(setting, this.clientVersion, out resolved);
+        }
+        catch (Exception ex)
+        {
+          Log.Write("Advanced: " + setting.Name + ": " + ex.Message);
+          resolved = setting.Default;
+        }
+      }
+      Log.Write("Advanced: " + setting.Name + " = " + resolved.ToString() + (flag ? "" : " (default)") + (available ? "" : ", unavailable"));
+      Grid grid = new Grid();
+      grid.MinHeight = 38.0;
+      grid.ColumnDefinitions.Add(new ColumnDefinition());
+      grid.ColumnDefinitions.Add(new ColumnDefinition()
+      {
+        Width = new GridLength(138.0)
+      });
+      grid.Children.Add((Control) this.CreateLabel(setting.Title, setting.Help));
+      if (setting.Choices == null)
+      {
+        row.Toggle = new CheckBox();
+        row.Toggle.Theme = (Avalonia.Styling.ControlTheme) Avalonia.Controls.ResourceNodeExtensions.FindResource((IResourceHost) Avalonia.Application.Current, (object) "MainCheckBoxStyle");
+        row.Toggle.Content = (object) "Enabled";
+        row.Toggle.FontSize = 12.0;
+        row.Toggle.Height = 25.0;
+        row.Toggle.Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand);
+        row.Toggle.Focusable = false;
+        row.Toggle.HorizontalAlignment = HorizontalAlignment.Left;
+        row.Toggle.VerticalAlignment = VerticalAlignment.Center;
+        row.Toggle.Click += (EventHandler<RoutedEventArgs>) ((sender, e) => row.Changed = true);
+        control = (Control) row.Toggle;
+      }
+      else
+      {
+        row.List = new RoundedComboBox();
+        row.List.Width = 136.0;
+        row.List.Height = 30.0;
+        row.List.HorizontalAlignment = HorizontalAlignment.Left;
+        row.List.VerticalAlignment = VerticalAlignment.Center;
+        foreach (KeyValuePair<string, int> choice in setting.Choices)
+          row.List.Items.Add(choice.Key);
+        row.List.RefreshItems();
+        row.List.SelectionChanged += (EventHandler<Launcher.Controls.SelectionChangedEventArgs>) ((sender, e) => row.Changed = true);
+        control = (Control) row.List;
+      }
+      Launcher.AdvancedWindow.ShowRowValue(row, resolved);
+      if (!available)
+      {
+        Launcher.AdvancedWindow.SetControlAvailable(control, false, this.ClientMissingReason());
+      }
+      else
+      {
+        if (setting.DependsOn != null)
+        {
+          // Only rows added earlier are found, so a setting must come after the one it depends on
+          // in AdvancedSettings.All; otherwise the dependency is silently ignored.
+          AdvancedWindow.SettingRow parent = this.settingRows.Find((Predicate<AdvancedWindow.SettingRow>) (item => item.Setting.Name == setting.DependsOn));
+          if (parent != null && parent.Toggle != null)
+          {
+            string reason = "Turn on " + parent.Setting.Title.TrimEnd(':').ToLowerInvariant() + " first";
+            // The dependent control follows the parent checkbox. It is called once right away so
+            // the initial state matches the parent's loaded value before any click.
+            EventHandler<RoutedEventArgs> cb = (EventHandler<RoutedEventArgs>) ((sender, e) => Launcher.AdvancedWindow.SetControlAvailable(control, parent.Toggle.IsChecked.GetValueOrDefault(), reason));
+            parent.Toggle.IsCheckedChanged += cb;
+            cb((object) null, (RoutedEventArgs) null);
+          }
+        }
+      }
+      Grid.SetColumn(control, 1);
+      grid.Children.Add(control);
+      panel.Children.Add((Control) grid);
+      this.settingRows.Add(row);
+    }
+
+    private static void SetControlAvailable(Control control, bool available, string reason)
+    {
+      control.IsEnabled = available;
+      control.Opacity = available ? 1.0 : 0.45;
+      ToolTip.SetTip(control, (object) (available ? (string) null : reason));
+      ToolTip.SetShowOnDisabled(control, true);
+    }
+
+    private static void ShowRowValue(AdvancedWindow.SettingRow row, int value)
+    {
+      GameSetting setting = row.Setting;
+      if (row.Toggle != null)
+      {
+        row.Toggle.IsChecked = new bool?(value != 0);
+      }
+      else
+      {
+        // Looks up the stored value among the choices; a value not in the list falls back to the
+        // setting's default, and if even that is missing, to the first choice. Example: stored 7
+        // with choices {0,1,2} and default 1 shows the entry for 1.
+        int index = Array.FindIndex<KeyValuePair<string, int>>(setting.Choices, (Predicate<KeyValuePair<string, int>>) (choice => choice.Value == value));
+        if (index < 0)
+          index = Array.FindIndex<KeyValuePair<string, int>>(setting.Choices, (Predicate<KeyValuePair<string, int>>) (choice => choice.Value == setting.Default));
+        row.List.SelectedItem = setting.Choices[Math.Max(0, index)].Key;
+      }
+      // Showing a value programmatically must not count as a user edit, so the flag is cleared
+      // after the control raised its own change event. Without this, every loaded or preset row
+      // would be written again on Save.
+      row.Changed = false;
+    }
+
+    private TextBlock CreateLabel(string title, string help)
+    {
+      TextBlock textBlock = new TextBlock();
+      textBlock.Classes.Add("advancedLabel");
+      textBlock.Inlines.Add((Inline) new Avalonia.Controls.Documents.Run(title + " "));
+      textBlock.Inlines.Add((Inline) new InlineUIContainer((Control) new HelpIcon()
+      {
+        Text = help
+      })
+      {
+        BaselineAlignment = BaselineAlignment.Center
+      });
+      return textBlock;
+    }
+
+    private void LoadTdr()
+    {
+      try
+      {
+        this.tdrStored = WindowsTweaks.ReadTdrDelay();
+      }
+      catch (Exception ex)
+      {
+        Log.Write("Advanced: TDR: " + ex.Message);
+        this.tdrStored = new int?();
+      }
+      Log.Write("Advanced: TDR delay " + (this.tdrStored.HasValue ? this.tdrStored.Value.ToString() + " s" : "not set"));
+      this.TdrCurrentText.Text = this.tdrStored.HasValue ? "Current: " + this.tdrStored.Value.ToString() + " s" : "Current: " + 2.ToString() + " s (default)";
+      this.TdrSlider.Minimum = 2.0;
+      this.TdrSlider.Maximum = 30.0;
+      // An unset TDR delay counts as the Windows default of 2 s; stored values outside 2-30 are
+      // clamped to the slider range.
+      this.TdrSlider.Value = (double) Launcher.AdvancedWindow.Clamp(this.tdrStored.GetValueOrDefault(2), 2, 30);
+      this.UpdateTdrControls();
+    }
+
+    private void UpdateTdrControls()
+    {
+      int num = (int) this.TdrSlider.Value;
+      this.TdrValueText.Text = num.ToString() + " s";
+      // Apply is enabled only when the slider differs from the stored value, with "not set"
+      // compared as 2.
+      Launcher.AdvancedWindow.SetButtonEnabled(this.TdrApplyButton, num != this.tdrStored.GetValueOrDefault(2));
+      this.TdrStatusText.Text = WindowsTweaks.TdrRestartPending ? "Restart the PC to apply" : "";
+    }
+
+    private void TdrApply_Click(object sender, RoutedEventArgs e)
+    {
+      int num = (int) this.TdrSlider.Value;
+      string err = WindowsTweaks.WriteTdrDelay(new int?(num));
+      // Reloads from the system even when the write failed, so the slider and status show what is
+      // actually stored.
+      this.LoadTdr();
+      if (err != null)
+        MessageWindow.ShowMessage((LauncherWindow) this, "Not applied", err);
+      else
+        MessageWindow.ShowMessage((LauncherWindow) this, "Restart required", "The TDR timeout is set to " + num.ToString() + " seconds. Restart your PC to apply it.");
+    }
+
+    private void TdrReset_Click(object sender, RoutedEventArgs e)
+    {
+      if (!this.tdrStored.HasValue)
+      {
+        MessageWindow.ShowMessage((LauncherWindow) this, "Nothing to reset", "The TDR timeout is already the Windows default of " + 2.ToString() + " seconds.");
+      }
+      else
+      {
+        // Writing null removes the delay value so Windows falls back to its own default.
+        string err = WindowsTweaks.WriteTdrDelay(new int?());
+        this.LoadTdr();
+        if (err != null)
+          MessageWindow.ShowMessage((LauncherWindow) this, "Not applied", err);
+        else
+          MessageWindow.ShowMessage((LauncherWindow) this, "Restart required", "The TDR timeout is back to the Windows default of " + 2.ToString() + " seconds. Restart your PC to apply it.");
+      }
+    }
+
+    private void LoadPageFile()
+    {
+      try
+      {
+        this.pageFile = WindowsTweaks.ReadPageFile();
+      }
+      catch (Exception ex)
+      {
+        Log.Write("Advanced: page file: " + ex.Message);
+        this.pageFile = (PageFileState) null;
+      }
+      if (this.pageFile != null)
+        Log.Write("Advanced: page file on " + this.pageFile.Drive + ": current " + this.pageFile.CurrentMb.ToString() + " MB (" + this.pageFile.CurrentOnDriveMb.ToString() + " MB on the drive), set " + this.pageFile.ConfiguredInitialMb.ToString() + "-" + this.pageFile.ConfiguredMaxMb.ToString() + " MB" + (this.pageFile.SystemManaged ? ", auto" : "") + ", free " + this.pageFile.FreeOnDriveMb.ToString() + " MB, RAM " + this.pageFile.RamGb.ToString() + " GB");
+      if (this.pageFile == null)
+      {
+        this.PageFileCurrentText.Text = "Current: unknown";
+        this.PageFileSlider.IsEnabled = false;
+        Launcher.AdvancedWindow.SetButtonEnabled(this.PageFileApplyButton, false);
+        Launcher.AdvancedWindow.SetButtonEnabled(this.PageFileResetButton, false);
+      }
+      else
+      {
+        // A page file reading 0 current, 0 max and not system-managed is shown as none rather than
+        // 0 GB.
+        if (this.pageFile.CurrentMb == 0L && !this.pageFile.SystemManaged && this.pageFile.ConfiguredMaxMb == 0L)
+          this.PageFileCurrentText.Text = "Current: none";
+        else
+          this.PageFileCurrentText.Text = "Current: " + Launcher.AdvancedWindow.FormatGb(this.pageFile.CurrentMb) + (this.pageFile.SystemManaged ? " (auto)" : "");
+        this.PageFileSlider.Minimum = 1.0;
+        this.PageFileSlider.Maximum = (double) WindowsTweaks.PageFileSliderMaxGb(this.pageFile);
+        // The slider starts at the configured maximum, or the current size on the drive when no
+        // maximum is set. Example: 6144 MB rounds to 6 GB, then is clamped to 1..max.
+        long num = this.pageFile.ConfiguredMaxMb > 0L ? this.pageFile.ConfiguredMaxMb : this.pageFile.CurrentOnDriveMb;
+        this.PageFileSlider.Value = (double) Launcher.AdvancedWindow.Clamp((int) Math.Round((double) num / 1024.0), (int) this.PageFileSlider.Minimum, (int) this.PageFileSlider.Maximum);
+        this.PageFileSlider.IsEnabled = true;
+        this.UpdatePageFileControls();
+      }
+    }
+
+    private void UpdatePageFileControls()
+    {
+      int num = (int) this.PageFileSlider.Value;
+      this.PageFileValueText.Text = num.ToString() + " GB";
+      if (this.pageFile == null)
+        return;
+      // A size counts as already applied only when the file is fixed (initial equals max) at
+      // exactly that size; a system-managed file always allows Apply.
+      Launcher.AdvancedWindow.SetButtonEnabled(this.PageFileApplyButton, !this.IsFixedPageFile(num));
+      this.PageFileStatusText.Text = this.pageFile.RestartPending ? "Restart the PC to apply" : "";
+    }
+
+    private bool IsFixedPageFile(int sizeGb)
+    {
+      // Example: 8 GB gives 8192 MB, which must equal both the configured initial and max sizes.
+      long num = sizeGb * 1024L;
+      return !this.pageFile.SystemManaged && this.pageFile.ConfiguredInitialMb == num && this.pageFile.ConfiguredMaxMb == num;
+    }
+
+    private void PageFileApply_Click(object sender, RoutedEventArgs e)
+    {
+      this.ApplyPageFile((int) this.PageFileSlider.Value);
+    }
+
+    private void PageFileReset_Click(object sender, RoutedEventArgs e)
+    {
+      // Reset sets a fixed page file equal to the RAM size; it is refused when RAM is unknown, and
+      // skipped only when that size is already set and no restart is pending.
+      if (this.pageFile == null || this.pageFile.RamGb <= 0)
+        MessageWindow.ShowMessage((LauncherWindow) this, "Not applied", "Couldn't find out how much memory this PC has.");
+      else if (this.IsFixedPageFile(this.pageFile.RamGb) && !this.pageFile.RestartPending)
+        MessageWindow.ShowMessage((LauncherWindow) this, "Nothing to reset", "The page file is already " + this.pageFile.RamGb.ToString() + " GB, the size of your RAM.");
+      else
+        this.ApplyPageFile(this.pageFile.RamGb);
+    }
+
+    private void ApplyPageFile(int sizeGb)
+    {
+      // The drive is captured before the write because LoadPageFile replaces pageFile and may set
+      // it to null.
+      string drive = this.pageFile != null ? this.pageFile.Drive : "";
+      string err = WindowsTweaks.WritePageFile(sizeGb);
+      this.LoadPageFile();
+      if (err != null)
+        MessageWindow.ShowMessage((LauncherWindow) this, "Not applied", err);
+      else
+        MessageWindow.ShowMessage((LauncherWindow) this, "Restart required", "The page file on " + drive + " is set to " + sizeGb.ToString() + " GB. Restart your PC to apply it.");
+    }
+
+    private void LoadDiagnostics()
+    {
+      int crashCount = 0;
+      bool flag = this.clientVersion != null;
+      if (flag)
+      {
+        try
+        {
+          // A missing value leaves crashCount at 0; only an exception shows "n/a".
+          GameRegistry.TryReadDword(AdvancedSettings.CrashCount, this.clientVersion, out crashCount);
+        }
+        catch (Exception)
+        {
+          flag = false;
+        }
+      }
+      this.CrashCountText.Text = flag ? crashCount.ToString() : "n/a";
+      string lastCrash = (string) null;
+      try
+      {
+        lastCrash = GameRegistry.ReadConfigText("LastCrash");
+      }
+      catch (Exception ex)
+      {
+        Log.Write("Advanced: last crash: " + ex.Message);
+        lastCrash = (string) null;
+      }
+      Log.Write("Advanced: crash count " + (flag ? crashCount.ToString() : "n/a") + ", last crash: " + (lastCrash ?? "(none)"));
+      if (string.IsNullOrWhiteSpace(lastCrash))
+      {
+        // A positive count with no text means crashes happened but no details were stored.
+        this.LastCrashText.Text = crashCount > 0 ? "No details recorded." : "No crash recorded.";
+        this.LastCrashText.Foreground = Launcher.AdvancedWindow.MutedBrush;
+      }
+      else
+      {
+        this.LastCrashText.Text = lastCrash.Trim() + this.CrashCountVersionNote(lastCrash);
+        this.LastCrashText.Foreground = Launcher.AdvancedWindow.TextBrush;
+      }
+      List<string> compatibilityFlags = (List<string>) null;
+      try
+      {
+        compatibilityFlags = WindowsTweaks.FindCompatibilityFlags();
+      }
+      catch (Exception)
+      {
+        compatibilityFlags = (List<string>) null;
+      }
+      if (compatibilityFlags == null)
+      {
+        this.CompatStatusText.Text = "Unknown";
+        this.CompatStatusText.Foreground = Launcher.AdvancedWindow.MutedBrush;
+        this.CompatWarning.IsVisible = false;
+      }
+      else if (compatibilityFlags.Count == 0)
+      {
+        this.CompatStatusText.Text = "None";
+        this.CompatStatusText.Foreground = Launcher.AdvancedWindow.GoodBrush;
+        this.CompatWarning.IsVisible = false;
+      }
+      else
+      {
+        this.CompatStatusText.Text = "Found";
+        this.CompatStatusText.Foreground = Launcher.AdvancedWindow.BadBrush;
+        this.CompatWarningText.Text = string.Join("\n", (IEnumerable<string>) compatibilityFlags) + "\nThese settings can make the game crash. Clear them in Properties > Compatibility.";
+        this.CompatWarning.IsVisible = true;
+      }
+    }
+
+    private string CrashCountVersionNote(string lastCrash)
+    {
+      // Adds a note only when the crash text names a four-part version that differs from the
+      // current client, because the count is read for the current version only.
+      Match match = Regex.Match(lastCrash, "version (\\d+\\.\\d+\\.\\d+\\.\\d+)");
+      return this.clientVersion == null || !match.Success || match.Groups[1].Value == this.clientVersion ? "" : "\nCrash count above is for " + this.clientExe + ", version " + this.clientVersion + ".";
+    }
+
+    private void CrashCountReset_Click(object sender, RoutedEventArgs e)
+    {
+      if (this.clientVersion == null)
+      {
+        MessageWindow.ShowMessage((LauncherWindow) this, "Not applied", "The game client (Main.exe) was not found.");
+      }
+      else
+      {
+        try
+        {
+          GameRegistry.WriteDword(AdvancedSettings.CrashCount, this.clientVersion, 0);
+        }
+        catch (Exception ex)
+        {
+          MessageWindow.ShowMessage((LauncherWindow) this, "Not applied", ex.Message);
+        }
+        // Reloads even after a failed write so the shown count matches storage.
+        this.LoadDiagnostics();
+      }
+    }
+
+    public bool GraphicsChanged { get; private set; }
+
+    private void OptimizeLowRam_Click(object sender, RoutedEventArgs e)
+    {
+      List<string> changed = new List<string>();
+      List<string> notApplied = new List<string>();
+      // Writes happen in order; an exception shows the message and returns, leaving earlier writes
+      // in place and skipping the summary.
+      try
+      {
+        this.SetGameSetting("TextureMipmaps", 0);
+        this.SetGameSetting("AnisotropicFiltering", 0);
+        changed.Add("mipmap generation and anisotropic filtering off");
+        this.SetGameSetting("TextureCompression", 1);
+        changed.Add("texture compression on");
+        if (this.clientVersion != null)
+        {
+          this.SetGameSetting("MemoryProfile", 2);
+          changed.Add("memory profile Low");
+        }
+        else
+          notApplied.Add("memory profile (" + this.ClientMissingReason() + ")");
+        // The low-RAM preset switches OpenGL to OpenGL Legacy, while the FPS and default presets
+        // switch the other way; other graphics values are left alone.
+        if (GameRegistry.ReadConfigText("Graphics") == "OpenGL")
+        {
+          GameRegistry.WriteConfigText("Graphics", "OpenGL Legacy");
+          changed.Add("graphics OpenGL Legacy");
+        }
+        GameRegistry.WriteConfigText("GraphicLevel", "Low");
+        changed.Add("graphics level Low");
+        // Signals to whoever opened the window that graphics options were rewritten.
+        this.GraphicsChanged = true;
+      }
+      catch (Exception ex)
+      {
+        MessageWindow.ShowMessage((LauncherWindow) this, "Not applied", ex.Message);
+        return;
+      }
+      string message = "Changed: " + string.Join(", ", (IEnumerable<string>) changed) + ".";
+      if (notApplied.Count > 0)
+        message = message + "\nNot changed: " + string.Join(", ", (IEnumerable<string>) notApplied) + ".";
+      string str = message + "\nIt applies the next time the game starts.";
+      MessageWindow.ShowMessage((LauncherWindow) this, "Low RAM preset applied", str);
+    }
+
+    private void FpsBoostPreset_Click(object sender, RoutedEventArgs e)
+    {
+      List<string> changed = new List<string>();
+      List<string> notApplied = new List<string>();
+      try
+      {
+        this.SetGameSetting("TextureMipmaps", 0);
+        this.SetGameSetting("AnisotropicFiltering", 0);
+        changed.Add("mipmap generation and anisotropic filtering off");
+        this.SetGameSetting("TextureCompression", 0);
+        changed.Add("texture compression off");
+        this.SetGameSetting("MultiCopyFPSLimit", 1);
+        changed.Add("multi-window FPS limit Always");
+        this.SetGameSetting("MultipleThreads", 1);
+        changed.Add("multithreading on");
+        if (this.clientVersion != null)
+        {
+          this.SetGameSetting("MemoryProfile", 1);
+          changed.Add("memory profile Normal");
+          this.SetGameSetting("MSAAEnabled", 0);
+          changed.Add("MSAA off");
+          if (OS.IsWindows)
+          {
+            this.SetGameSetting("ApplicationMonitorMode", 0);
+            this.SetGameSetting("RenderAudit", 0);
+            changed.Add("application monitor and render data audit off");
+          }
+        }
+        else
+          notApplied.Add((OS.IsWindows ? "memory profile, MSAA, application monitor and render data audit" : "memory profile and MSAA") + " (" + this.ClientMissingReason() + ")");
+        if (GameRegistry.ReadConfigText("Graphics") == "OpenGL Legacy")
+        {
+          GameRegistry.WriteConfigText("Graphics", "OpenGL");
+          changed.Add("graphics OpenGL");
+        }
+        GameRegistry.WriteConfigText("GraphicLevel", "Low");
+        changed.Add("graphics level Low");
+        this.GraphicsChanged = true;
+      }
+      catch (Exception ex)
+      {
+        MessageWindow.ShowMessage((LauncherWindow) this, "Not applied", ex.Message);
+        return;
+      }
+      string message = "Changed: " + string.Join(", ", (IEnumerable<string>) changed) + ".";
+      if (notApplied.Count > 0)
+        message = message + "\nNot changed: " + string.Join(", ", (IEnumerable<string>) notApplied) + ".";
+      string str = message + "\nIt applies the next time the game starts.";
+      MessageWindow.ShowMessage((LauncherWindow) this, "FPS boost preset applied", str);
+    }
+
+    private void DefaultPreset_Click(object sender, RoutedEventArgs e)
+    {
+      List<string> changed = new List<string>();
+      List<string> notApplied = new List<string>();
+      try
+      {
+        foreach (GameSetting all in AdvancedSettings.All)
+        {
+          // Windows and Launcher tab settings and manual-only settings keep their values; the rest
+          // are deleted so the game uses its defaults.
+          if (all.Tab != AdvancedTab.Windows && all.Tab != AdvancedTab.Launcher && !all.ManualOnly)
+          {
+            if (all.Scope == GameValueScope.PerVersion && this.clientVersion == null)
+            {
+              string str = all.Title.TrimEnd(':');
+              // Lowercases the first letter of the title for the message; a title that is empty
+              // after trimming ':' would throw here.
+              notApplied.Add(char.ToLowerInvariant(str[0]).ToString() + str.Substring(1));
+            }
+            else
+              this.ResetGameSetting(all);
+          }
+        }
+        changed.Add(OS.IsWindows ? "settings on the GAME and DIAGNOSTICS tabs back to defaults, except shaders" : "game settings back to defaults, except shaders");
+        if (GameRegistry.ReadConfigText("Graphics") == "OpenGL Legacy")
+        {
+          GameRegistry.WriteConfigText("Graphics", "OpenGL");
+          changed.Add("graphics OpenGL");
+        }
+        string defaultLevel = Launcher.Properties.Settings.Default.GraphicsLevelDefault;
+        GameRegistry.WriteConfigText("GraphicLevel", defaultLevel);
+        changed.Add("graphics level " + defaultLevel);
+        this.GraphicsChanged = true;
+      }
+      catch (Exception ex)
+      {
+        MessageWindow.ShowMessage((LauncherWindow) this, "Not applied", ex.Message);
+        return;
+      }
+      string message = "Changed: " + string.Join(", ", (IEnumerable<string>) changed) + ".";
+      if (notApplied.Count > 0)
+        message = message + "\nNot changed: " + string.Join(", ", (IEnumerable<string>) notApplied) + " (" + this.ClientMissingReason() + ").";
+      string str = message + "\nIt applies the next time the game starts.";
+      MessageWindow.ShowMessage((LauncherWindow) this, "Default preset applied", str);
+    }
+
+    private void SetGameSetting(string name, int value)
+    {
+      GameSetting setting = AdvancedSettings.Find(name);
+      GameRegistry.WriteDword(setting, this.clientVersion, value);
+      AdvancedWindow.SettingRow row = this.settingRows.Find((Predicate<AdvancedWindow.SettingRow>) (item => item.Setting == setting));
+      // Rows not shown on this platform have no control, so only storage is updated.
+      if (row == null)
+        return;
+      Launcher.AdvancedWindow.ShowRowValue(row, value);
+    }
+
+    private void ResetGameSetting(GameSetting setting)
+    {
+      GameRegistry.DeleteValue(setting, this.clientVersion);
+      AdvancedWindow.SettingRow row = this.settingRows.Find((Predicate<AdvancedWindow.SettingRow>) (item => item.Setting == setting));
+      if (row == null)
+        return;
+      Launcher.AdvancedWindow.ShowRowValue(row, setting.Default);
+    }
+
+    private async void SendLogs_Click(object sender, RoutedEventArgs e)
+    {
+      string exePath = GameInstall.GetExeFullPath();
+      if (!File.Exists(exePath))
+      {
+        MessageWindow.ShowMessage((LauncherWindow) this, "Not sent", "The game client (Main.exe) was not found.");
+      }
+      else
+      {
+        Launcher.AdvancedWindow.SetButtonEnabled(this.SendLogsButton, false);
+        Launcher.AdvancedWindow.ShowLogsStatus(this.SendLogsStatusText, "Collecting Windows logs...");
+        string summary = this.ReportSummary(exePath);
+        string logDir = Path.Combine(GameInstall.Folder, "Log");
+        // Event log collection runs off the UI thread; the client is started only if saving
+        // succeeded.
+        string err = await Task.Run<string>((Func<string>) (() => WindowsEventLogs.SaveTo(logDir, summary)));
+        if (err == null)
+          err = Launcher.AdvancedWindow.StartSendLogs(exePath);
+        // The window may be closed while awaiting, so its controls are left untouched then.
+        if (this.m_Closed)
+          return;
+        Launcher.AdvancedWindow.SetButtonEnabled(this.SendLogsButton, true);
+        if (err != null)
+        {
+          Launcher.AdvancedWindow.ShowLogsStatus(this.SendLogsStatusText, (string) null);
+          MessageWindow.ShowMessage((LauncherWindow) this, "Not sent", err);
+        }
+        else
+          Launcher.AdvancedWindow.ShowLogsStatus(this.SendLogsStatusText, "The game is sending the logs and will close by itself.");
+      }
+    }
+
+    private void SendGameLogs_Click(object sender, RoutedEventArgs e)
+    {
+      string exeFullPath = GameInstall.GetExeFullPath();
+      if (!File.Exists(exeFullPath))
+      {
+        MessageWindow.ShowMessage((LauncherWindow) this, "Not sent", "The game client (Main.exe) was not found.");
+      }
+      else
+      {
+        string err = Launcher.AdvancedWindow.StartSendLogs(exeFullPath);
+        if (err != null)
+        {
+          Launcher.AdvancedWindow.ShowLogsStatus(this.SendGameLogsStatusText, (string) null);
+          MessageWindow.ShowMessage((LauncherWindow) this, "Not sent", err);
+        }
+        else
+          Launcher.AdvancedWindow.ShowLogsStatus(this.SendGameLogsStatusText, "The game is sending its logs and will close by itself.");
+      }
+    }
+
+    private static string StartSendLogs(string exePath)
+    {
+      try
+      {
+        System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo(exePath, "Updater -sendlogs");
+        psi.WorkingDirectory = GameInstall.Folder;
+        // The launcher does not wait for or track the client; the handle is released at once.
+        System.Diagnostics.Process.Start(psi)?.Dispose();
+        return (string) null;
+      }
+      catch (Exception ex)
+      {
+        return "Couldn't start the game client: " + ex.Message;
+      }
+    }
+
+    private static void ShowLogsStatus(TextBlock status, string text)
+    {
+      status.Text = text ?? "";
+      status.IsVisible = !string.IsNullOrEmpty(text);
+    }
+
+    public bool ReinstallRequested { get; private set; }
+
+    private void Reinstall_Click(object sender, RoutedEventArgs e)
+    {
+      MainWindow formInstance = MainWindow._FormInstance;
+      if (formInstance == null)
+        return;
+      if (formInstance.IsUpdating)
+      {
+        MessageWindow.ShowMessage((LauncherWindow) this, "Reinstall", "The launcher is updating the game right now. Try again when the update is over.");
+      }
+      else
+      {
+        // Reinstall is blocked while the main window is updating; it only closes this window after
+        // the user confirms the repair dialog, and the owner acts on ReinstallRequested.
+        if (!new RepairWindow().ShowDialogBlocking((LauncherWindow) this).GetValueOrDefault())
+          return;
+        this.ReinstallRequested = true;
+        this.closeAdvancedWindow();
+      }
+    }
+
+    private static string GameRelativePath(string path)
+    {
+      // A trailing separator is added so a sibling folder with the same prefix does not match.
+      // Example: folder C:\Game and path C:\Game\bin\x.exe gives bin\x.exe; paths outside the
+      // folder are returned whole.
+      string prefix = GameInstall.Folder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar.ToString();
+      return !path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) ? path : path.Substring(prefix.Length);
+    }
+
+    private string ReportSummary(string exePath)
+    {
+      StringBuilder stringBuilder = new StringBuilder();
+      stringBuilder.Append("Windows event logs saved by the launcher (Advanced > Windows) at ").Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", (IFormatProvider) CultureInfo.InvariantCulture)).Append('\n');
+      stringBuilder.Append("Client: ").Append(Launcher.AdvancedWindow.GameRelativePath(exePath)).Append(' ').Append(this.clientVersion ?? "(version unknown)").Append('\n');
+      try
+      {
+        // The Windows version line is optional; failure just omits it.
+        stringBuilder.Append("Windows: ").Append(WindowsEventLogs.WindowsVersion()).Append('\n');
+      }
+      catch (Exception)
+      {
+      }
+      foreach (AdvancedWindow.SettingRow settingRow in this.settingRows)
+      {
+        // Reports what the controls show, including unsaved edits, not what is stored.
+        string value = settingRow.Toggle != null ? (settingRow.Toggle.IsChecked.GetValueOrDefault() ? "on" : "off") : settingRow.List.SelectedItem;
+        stringBuilder.Append(settingRow.Setting.Title).Append(' ').Append(value).Append('\n');
+      }
+      stringBuilder.Append("Crash count: ").Append(this.CrashCountText.Text).Append('\n');
+      stringBuilder.Append("TDR timeout: ").Append(this.tdrStored.HasValue ? this.tdrStored.Value.ToString() + " s" : 2.ToString() + " s (default)").Append(WindowsTweaks.TdrRestartPending ? ", restart pending" : "").Append('\n');
+      if (this.pageFile != null)
+        stringBuilder.Append("Page file: ").Append(Launcher.AdvancedWindow.FormatGb(this.pageFile.CurrentMb)).Append(this.pageFile.SystemManaged ? " (auto)" : "").Append(this.pageFile.ConfiguredMaxMb > 0L ? ", set to " + Launcher.AdvancedWindow.FormatGb(this.pageFile.ConfiguredMaxMb) + " on " + this.pageFile.Drive : "").Append(", RAM ").Append(this.pageFile.RamGb).Append(" GB\n");
+      stringBuilder.Append("Compatibility flags: ").Append(this.CompatStatusText.Text).Append('\n');
+      if (this.CompatWarning.IsVisible)
+        stringBuilder.Append(this.CompatWarningText.Text).Append('\n');
+      stringBuilder.Append("Last crash: ").Append(this.LastCrashText.Text).Append('\n');
+      return stringBuilder.ToString();
+    }
+
+    private static void SetButtonEnabled(ImageStateButton button, bool enabled)
+    {
+      button.IsEnabled = enabled;
+      button.Opacity = enabled ? 1.0 : 0.45;
+    }
+
+    private static int Clamp(int value, int min, int max)
+    {
+      return Math.Max(min, Math.Min(max, value));
+    }
+
+    private static string FormatGb(long megabytes)
+    {
+      double num = (double) megabytes / 1024.0;
+      // Below 10 GB one decimal is kept: 1536 MB gives "1.5 GB", 12800 MB gives "13 GB".
+      return num.ToString(num < 10.0 ? "0.#" : "0", (IFormatProvider) CultureInfo.InvariantCulture) + " GB";
+    }
+
+    private void closeAdvancedWindow()
+    {
+      this.CloseWithFade();
+    }
+
+    private void Close_PreviewMouseLeftButtonUp(object sender, RoutedEventArgs e)
+    {
+      this.closeAdvancedWindow();
+    }
+
+    private void Cancel_Click(object sender, RoutedEventArgs e)
+    {
+      this.closeAdvancedWindow();
+    }
+
+    private void Save_Click(object sender, RoutedEventArgs e)
+    {
+      try
+      {
+        foreach (AdvancedWindow.SettingRow settingRow in this.settingRows)
+        {
+          // Only rows the user touched are written, and per-version rows are skipped when the
+          // client version is unknown. A failure stops the loop, so rows before it stay written
+          // and the window stays open.
+          if (settingRow.Changed && (settingRow.Setting.Scope != GameValueScope.PerVersion || this.clientVersion != null))
+            GameRegistry.WriteDword(settingRow.Setting, this.clientVersion, settingRow.Value);
+        }
+      }
+      catch (Exception ex)
+      {
+        MessageWindow.ShowMessage((LauncherWindow) this, "Not saved", ex.Message);
+        return;
+      }
+      this.closeAdvancedWindow();
+    }
+
+    private sealed class SettingRow
+    {
+      public GameSetting Setting;
+      public CheckBox Toggle;
+      public RoundedComboBox List;
+      public bool Changed;
+
+      public int Value
+      {
+        get
+        {
+          // Maps the control back to a stored value: a toggle gives 1 or 0, a list gives the value
+          // of the selected choice. With no selection (index -1) the first choice's value is used,
+          // so Save never indexes out of range.
+          return this.Toggle != null ? (this.Toggle.IsChecked.GetValueOrDefault() ? 1 : 0) : this.Setting.Choices[Math.Max(0, this.List.SelectedItemIndex)].Value;
+        }
+      }
+    }
+  }
+}
