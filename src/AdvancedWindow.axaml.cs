@@ -50,7 +50,7 @@ namespace Launcher
       try
       {
         string exeFullPath = GameInstall.GetExeFullPath();
-        this.clientExe = Launcher.AdvancedWindow.GameRelativePath(exeFullPath);
+        this.clientExe = AdvancedWindow.GameRelativePath(exeFullPath);
         this.clientVersion = GameRegistry.ClientVersion();
       }
       catch (Exception ex)
@@ -180,10 +180,10 @@ namespace Launcher
         row.List.SelectionChanged += (EventHandler<Launcher.Controls.SelectionChangedEventArgs>) ((sender, e) => row.Changed = true);
         control = (Control) row.List;
       }
-      Launcher.AdvancedWindow.ShowRowValue(row, resolved);
+      AdvancedWindow.ShowRowValue(row, resolved);
       if (!available)
       {
-        Launcher.AdvancedWindow.SetControlAvailable(control, false, this.ClientMissingReason());
+        AdvancedWindow.SetControlAvailable(control, false, this.ClientMissingReason());
       }
       else
       {
@@ -197,7 +197,7 @@ namespace Launcher
             string reason = "Turn on " + parent.Setting.Title.TrimEnd(':').ToLowerInvariant() + " first";
             // The dependent control follows the parent checkbox. It is called once right away so
             // the initial state matches the parent's loaded value before any click.
-            EventHandler<RoutedEventArgs> cb = (EventHandler<RoutedEventArgs>) ((sender, e) => Launcher.AdvancedWindow.SetControlAvailable(control, parent.Toggle.IsChecked.GetValueOrDefault(), reason));
+            EventHandler<RoutedEventArgs> cb = (EventHandler<RoutedEventArgs>) ((sender, e) => AdvancedWindow.SetControlAvailable(control, parent.Toggle.IsChecked.GetValueOrDefault(), reason));
             parent.Toggle.IsCheckedChanged += cb;
             cb((object) null, (RoutedEventArgs) null);
           }
@@ -272,7 +272,7 @@ namespace Launcher
       this.TdrSlider.Maximum = 30.0;
       // An unset TDR delay counts as the Windows default of 2 s; stored values outside 2-30 are
       // clamped to the slider range.
-      this.TdrSlider.Value = (double) Launcher.AdvancedWindow.Clamp(this.tdrStored.GetValueOrDefault(2), 2, 30);
+      this.TdrSlider.Value = (double) AdvancedWindow.Clamp(this.tdrStored.GetValueOrDefault(2), 2, 30);
       this.UpdateTdrControls();
     }
 
@@ -282,7 +282,7 @@ namespace Launcher
       this.TdrValueText.Text = num.ToString() + " s";
       // Apply is enabled only when the slider differs from the stored value, with "not set"
       // compared as 2.
-      Launcher.AdvancedWindow.SetButtonEnabled(this.TdrApplyButton, num != this.tdrStored.GetValueOrDefault(2));
+      AdvancedWindow.SetButtonEnabled(this.TdrApplyButton, num != this.tdrStored.GetValueOrDefault(2));
       this.TdrStatusText.Text = WindowsTweaks.TdrRestartPending ? "Restart the PC to apply" : "";
     }
 
@@ -334,8 +334,8 @@ namespace Launcher
       {
         this.PageFileCurrentText.Text = "Current: unknown";
         this.PageFileSlider.IsEnabled = false;
-        Launcher.AdvancedWindow.SetButtonEnabled(this.PageFileApplyButton, false);
-        Launcher.AdvancedWindow.SetButtonEnabled(this.PageFileResetButton, false);
+        AdvancedWindow.SetButtonEnabled(this.PageFileApplyButton, false);
+        AdvancedWindow.SetButtonEnabled(this.PageFileResetButton, false);
       }
       else
       {
@@ -344,13 +344,13 @@ namespace Launcher
         if (this.pageFile.CurrentMb == 0L && !this.pageFile.SystemManaged && this.pageFile.ConfiguredMaxMb == 0L)
           this.PageFileCurrentText.Text = "Current: none";
         else
-          this.PageFileCurrentText.Text = "Current: " + Launcher.AdvancedWindow.FormatGb(this.pageFile.CurrentMb) + (this.pageFile.SystemManaged ? " (auto)" : "");
+          this.PageFileCurrentText.Text = "Current: " + AdvancedWindow.FormatGb(this.pageFile.CurrentMb) + (this.pageFile.SystemManaged ? " (auto)" : "");
         this.PageFileSlider.Minimum = 1.0;
         this.PageFileSlider.Maximum = (double) WindowsTweaks.PageFileSliderMaxGb(this.pageFile);
         // The slider starts at the configured maximum, or the current size on the drive when no
         // maximum is set. Example: 6144 MB rounds to 6 GB, then is clamped to 1..max.
         long num = this.pageFile.ConfiguredMaxMb > 0L ? this.pageFile.ConfiguredMaxMb : this.pageFile.CurrentOnDriveMb;
-        this.PageFileSlider.Value = (double) Launcher.AdvancedWindow.Clamp((int) Math.Round((double) num / 1024.0), (int) this.PageFileSlider.Minimum, (int) this.PageFileSlider.Maximum);
+        this.PageFileSlider.Value = (double) AdvancedWindow.Clamp((int) Math.Round((double) num / 1024.0), (int) this.PageFileSlider.Minimum, (int) this.PageFileSlider.Maximum);
         this.PageFileSlider.IsEnabled = true;
         this.UpdatePageFileControls();
       }
@@ -364,7 +364,7 @@ namespace Launcher
         return;
       // A size counts as already applied only when the file is fixed (initial equals max) at
       // exactly that size; a system-managed file always allows Apply.
-      Launcher.AdvancedWindow.SetButtonEnabled(this.PageFileApplyButton, !this.IsFixedPageFile(num));
+      AdvancedWindow.SetButtonEnabled(this.PageFileApplyButton, !this.IsFixedPageFile(num));
       this.PageFileStatusText.Text = this.pageFile.RestartPending ? "Restart the PC to apply" : "";
     }
 
@@ -437,12 +437,12 @@ namespace Launcher
       {
         // A positive count with no text means crashes happened but no details were stored.
         this.LastCrashText.Text = crashCount > 0 ? "No details recorded." : "No crash recorded.";
-        this.LastCrashText.Foreground = Launcher.AdvancedWindow.MutedBrush;
+        this.LastCrashText.Foreground = AdvancedWindow.MutedBrush;
       }
       else
       {
         this.LastCrashText.Text = lastCrash.Trim() + this.CrashCountVersionNote(lastCrash);
-        this.LastCrashText.Foreground = Launcher.AdvancedWindow.TextBrush;
+        this.LastCrashText.Foreground = AdvancedWindow.TextBrush;
       }
       List<string> compatibilityFlags = (List<string>) null;
       try
@@ -456,19 +456,19 @@ namespace Launcher
       if (compatibilityFlags == null)
       {
         this.CompatStatusText.Text = "Unknown";
-        this.CompatStatusText.Foreground = Launcher.AdvancedWindow.MutedBrush;
+        this.CompatStatusText.Foreground = AdvancedWindow.MutedBrush;
         this.CompatWarning.IsVisible = false;
       }
       else if (compatibilityFlags.Count == 0)
       {
         this.CompatStatusText.Text = "None";
-        this.CompatStatusText.Foreground = Launcher.AdvancedWindow.GoodBrush;
+        this.CompatStatusText.Foreground = AdvancedWindow.GoodBrush;
         this.CompatWarning.IsVisible = false;
       }
       else
       {
         this.CompatStatusText.Text = "Found";
-        this.CompatStatusText.Foreground = Launcher.AdvancedWindow.BadBrush;
+        this.CompatStatusText.Foreground = AdvancedWindow.BadBrush;
         this.CompatWarningText.Text = string.Join("\n", (IEnumerable<string>) compatibilityFlags) + "\nThese settings can make the game crash. Clear them in Properties > Compatibility.";
         this.CompatWarning.IsVisible = true;
       }
@@ -614,10 +614,10 @@ namespace Launcher
           {
             if (all.Scope == GameValueScope.PerVersion && this.clientVersion == null)
             {
-              string str = all.Title.TrimEnd(':');
+              string title = all.Title.TrimEnd(':');
               // Lowercases the first letter of the title for the message; a title that is empty
               // after trimming ':' would throw here.
-              notApplied.Add(char.ToLowerInvariant(str[0]).ToString() + str.Substring(1));
+              notApplied.Add(char.ToLowerInvariant(title[0]).ToString() + title.Substring(1));
             }
             else
               this.ResetGameSetting(all);
@@ -629,7 +629,7 @@ namespace Launcher
           GameRegistry.WriteConfigText("Graphics", "OpenGL");
           changed.Add("graphics OpenGL");
         }
-        string defaultLevel = Launcher.Properties.Settings.Default.GraphicsLevelDefault;
+        string defaultLevel = Properties.Settings.Default.GraphicsLevelDefault;
         GameRegistry.WriteConfigText("GraphicLevel", defaultLevel);
         changed.Add("graphics level " + defaultLevel);
         this.GraphicsChanged = true;
@@ -654,7 +654,7 @@ namespace Launcher
       // Rows not shown on this platform have no control, so only storage is updated.
       if (row == null)
         return;
-      Launcher.AdvancedWindow.ShowRowValue(row, value);
+      AdvancedWindow.ShowRowValue(row, value);
     }
 
     private void ResetGameSetting(GameSetting setting)
@@ -663,7 +663,7 @@ namespace Launcher
       AdvancedWindow.SettingRow row = this.settingRows.Find((Predicate<AdvancedWindow.SettingRow>) (item => item.Setting == setting));
       if (row == null)
         return;
-      Launcher.AdvancedWindow.ShowRowValue(row, setting.Default);
+      AdvancedWindow.ShowRowValue(row, setting.Default);
     }
 
     private async void SendLogs_Click(object sender, RoutedEventArgs e)
@@ -675,26 +675,26 @@ namespace Launcher
       }
       else
       {
-        Launcher.AdvancedWindow.SetButtonEnabled(this.SendLogsButton, false);
-        Launcher.AdvancedWindow.ShowLogsStatus(this.SendLogsStatusText, "Collecting Windows logs...");
+        AdvancedWindow.SetButtonEnabled(this.SendLogsButton, false);
+        AdvancedWindow.ShowLogsStatus(this.SendLogsStatusText, "Collecting Windows logs...");
         string summary = this.ReportSummary(exePath);
         string logDir = Path.Combine(GameInstall.Folder, "Log");
         // Event log collection runs off the UI thread; the client is started only if saving
         // succeeded.
         string err = await Task.Run<string>((Func<string>) (() => WindowsEventLogs.SaveTo(logDir, summary)));
         if (err == null)
-          err = Launcher.AdvancedWindow.StartSendLogs(exePath);
+          err = AdvancedWindow.StartSendLogs(exePath);
         // The window may be closed while awaiting, so its controls are left untouched then.
         if (this.m_Closed)
           return;
-        Launcher.AdvancedWindow.SetButtonEnabled(this.SendLogsButton, true);
+        AdvancedWindow.SetButtonEnabled(this.SendLogsButton, true);
         if (err != null)
         {
-          Launcher.AdvancedWindow.ShowLogsStatus(this.SendLogsStatusText, (string) null);
+          AdvancedWindow.ShowLogsStatus(this.SendLogsStatusText, (string) null);
           MessageWindow.ShowMessage((LauncherWindow) this, "Not sent", err);
         }
         else
-          Launcher.AdvancedWindow.ShowLogsStatus(this.SendLogsStatusText, "The game is sending the logs and will close by itself.");
+          AdvancedWindow.ShowLogsStatus(this.SendLogsStatusText, "The game is sending the logs and will close by itself.");
       }
     }
 
@@ -707,14 +707,14 @@ namespace Launcher
       }
       else
       {
-        string err = Launcher.AdvancedWindow.StartSendLogs(exeFullPath);
+        string err = AdvancedWindow.StartSendLogs(exeFullPath);
         if (err != null)
         {
-          Launcher.AdvancedWindow.ShowLogsStatus(this.SendGameLogsStatusText, (string) null);
+          AdvancedWindow.ShowLogsStatus(this.SendGameLogsStatusText, (string) null);
           MessageWindow.ShowMessage((LauncherWindow) this, "Not sent", err);
         }
         else
-          Launcher.AdvancedWindow.ShowLogsStatus(this.SendGameLogsStatusText, "The game is sending its logs and will close by itself.");
+          AdvancedWindow.ShowLogsStatus(this.SendGameLogsStatusText, "The game is sending its logs and will close by itself.");
       }
     }
 
@@ -775,7 +775,7 @@ namespace Launcher
     {
       StringBuilder stringBuilder = new StringBuilder();
       stringBuilder.Append("Windows event logs saved by the launcher (Advanced > Windows) at ").Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", (IFormatProvider) CultureInfo.InvariantCulture)).Append('\n');
-      stringBuilder.Append("Client: ").Append(Launcher.AdvancedWindow.GameRelativePath(exePath)).Append(' ').Append(this.clientVersion ?? "(version unknown)").Append('\n');
+      stringBuilder.Append("Client: ").Append(AdvancedWindow.GameRelativePath(exePath)).Append(' ').Append(this.clientVersion ?? "(version unknown)").Append('\n');
       try
       {
         // The Windows version line is optional; failure just omits it.
@@ -793,7 +793,7 @@ namespace Launcher
       stringBuilder.Append("Crash count: ").Append(this.CrashCountText.Text).Append('\n');
       stringBuilder.Append("TDR timeout: ").Append(this.tdrStored.HasValue ? this.tdrStored.Value.ToString() + " s" : 2.ToString() + " s (default)").Append(WindowsTweaks.TdrRestartPending ? ", restart pending" : "").Append('\n');
       if (this.pageFile != null)
-        stringBuilder.Append("Page file: ").Append(Launcher.AdvancedWindow.FormatGb(this.pageFile.CurrentMb)).Append(this.pageFile.SystemManaged ? " (auto)" : "").Append(this.pageFile.ConfiguredMaxMb > 0L ? ", set to " + Launcher.AdvancedWindow.FormatGb(this.pageFile.ConfiguredMaxMb) + " on " + this.pageFile.Drive : "").Append(", RAM ").Append(this.pageFile.RamGb).Append(" GB\n");
+        stringBuilder.Append("Page file: ").Append(AdvancedWindow.FormatGb(this.pageFile.CurrentMb)).Append(this.pageFile.SystemManaged ? " (auto)" : "").Append(this.pageFile.ConfiguredMaxMb > 0L ? ", set to " + AdvancedWindow.FormatGb(this.pageFile.ConfiguredMaxMb) + " on " + this.pageFile.Drive : "").Append(", RAM ").Append(this.pageFile.RamGb).Append(" GB\n");
       stringBuilder.Append("Compatibility flags: ").Append(this.CompatStatusText.Text).Append('\n');
       if (this.CompatWarning.IsVisible)
         stringBuilder.Append(this.CompatWarningText.Text).Append('\n');

@@ -26,7 +26,7 @@ namespace Launcher
                 // Exceptions reaching this handler cannot be marked handled, so the process still
                 // ends after the box; it only reports.
                 AppDomain.CurrentDomain.UnhandledException += (s, ev) =>
-                    MessageBox.ShowNative(ev.ExceptionObject + "\n\nLog: " + Log.FilePath);
+                    MessageBox.ShowNative(ev.ExceptionObject + "\n\nLog: " + Log.FilePath, null);
 
                 // Last-resort guard: a failure on the UI thread (for example rendering the
                 // manager window) must never close the app. We always log it, and we only
