@@ -97,7 +97,7 @@ internal sealed class MiniUpdate
         }
     }
 
-    /// <summary>Starts fetching the mini manifest, so the first check finds it ready.</summary>
+    /// <summary>Starts fetching the mini manifest, so the check at open finds it ready.</summary>
     public static void WarmUpNetwork()
     {
         warmUp = FetchManifest(Settings.Default.MiniUpdatePath);
@@ -158,7 +158,7 @@ internal sealed class MiniUpdate
         {
             if (await UpdateLauncher(null))
                 return;
-            Manifest manifest = await MiniManifest();
+            Manifest manifest = await FetchManifest(Settings.Default.MiniUpdatePath);
             await Download(manifest, GameEntries(manifest), parallel);
             string problem = GameInstall.StartProblem();
             if (problem != null)
@@ -412,32 +412,41 @@ internal sealed class MiniUpdate
     /// leaves the continue marker, so it goes on after the restart.
     /// </summary>
     /// <returns>true when the launcher restarts</returns>
-    internal async Task<bool> UpdateLauncher(GameDownloadOptions download)
+    private async Task<bool> UpdateLauncher(GameDownloadOptions download)
     {
-        if (!Settings.Default.IsSelfUpdatePresent)
+        List<string> files = await DownloadLauncherUpdate(download);
+        if (files == null)
             return false;
-        Manifest manifest = await FetchManifest(OS.IsWindows ? Settings.Default.MiniUpdatePathWindows : Settings.Default.MiniUpdatePathMac);
-        List<Entry> changed = manifest.Entries.Where(entry => !IsCurrent(LauncherPath(entry.Path), entry)).ToList();
-        if (changed.Count == 0)
-            return false;
-        string hash = string.Join(",", changed.Select(entry => entry.Md5));
-        if (download != null && string.Equals(download.SkippedLauncherUpdate, hash, StringComparison.OrdinalIgnoreCase))
-        {
-            Log.Write("Launcher update " + hash + " was taken before the restart: skipped");
-            return false;
-        }
-        setTextLabelInvoke("Updating the launcher...", 0);
-        foreach (Entry entry in changed)
-            await DownloadFile(manifest.FolderUrl, entry, LauncherPath(entry.Path) + NewFileSuffix, (fileDone, read) => { });
-        if (download != null)
-            File.WriteAllText(ContinueMarkerPath, hash + "\n" + (download.Reinstall ? "1" : "0") + "\n");
-        List<string> files = changed.Select(entry => LauncherPath(entry.Path)).ToList();
         await Dispatcher.UIThread.InvokeAsync(() =>
         {
             new UpdateWindow(files.Count).Show(parent);
             DispatcherTimer.RunOnce(() => Restart(files), TimeSpan.FromSeconds(3));
         });
         return true;
+    }
+
+    /// <summary>Downloads the changed launcher files beside themselves, with the suffix .new.</summary>
+    /// <returns>the launcher files to replace, null when there is no update to take</returns>
+    internal async Task<List<string>> DownloadLauncherUpdate(GameDownloadOptions download)
+    {
+        if (!Settings.Default.IsSelfUpdatePresent)
+            return null;
+        Manifest manifest = await FetchManifest(OS.IsWindows ? Settings.Default.MiniUpdatePathWindows : Settings.Default.MiniUpdatePathMac);
+        List<Entry> changed = manifest.Entries.Where(entry => !IsCurrent(LauncherPath(entry.Path), entry)).ToList();
+        if (changed.Count == 0)
+            return null;
+        string hash = string.Join(",", changed.Select(entry => entry.Md5));
+        if (download != null && string.Equals(download.SkippedLauncherUpdate, hash, StringComparison.OrdinalIgnoreCase))
+        {
+            Log.Write("Launcher update " + hash + " was taken before the restart: skipped");
+            return null;
+        }
+        setTextLabelInvoke("Updating the launcher...", 0);
+        foreach (Entry entry in changed)
+            await DownloadFile(manifest.FolderUrl, entry, LauncherPath(entry.Path) + NewFileSuffix, (fileDone, read) => { });
+        if (download != null)
+            File.WriteAllText(ContinueMarkerPath, hash + "\n" + (download.Reinstall ? "1" : "0") + "\n");
+        return changed.Select(entry => LauncherPath(entry.Path)).ToList();
     }
 
     private static string LauncherPath(string updatePath) => Path.Combine(LauncherFolder, GameInstall.LocalPath(updatePath));
