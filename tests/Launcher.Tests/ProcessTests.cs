@@ -79,6 +79,38 @@ public class ProcessTests
         }
     }
 
+    private static int VisibleWindows()
+    {
+        var search = Process.Start(new ProcessStartInfo("xdotool", "search --onlyvisible --name ^Launcher$") { UseShellExecute = false, RedirectStandardOutput = true });
+        string ids = search.StandardOutput.ReadToEnd();
+        search.WaitForExit();
+        return ids.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length;
+    }
+
+    [Fact]
+    public void J12_OptionsButtonOpensAndClosesTheSettingsWindow()
+    {
+        string data = NewDataFolder();
+        Directory.CreateDirectory(Path.Combine(data, "xMU"));
+        File.WriteAllText(Path.Combine(data, "xMU", "fenrevik"), TestSupport.Client);
+        string log = Path.Combine(data, "xMU", "Launcher.log");
+        using Process launcher = Start(data);
+        try
+        {
+            Assert.True(WaitFor(() => Read(log).Contains("Window MainWindow opened")), Read(log));
+            // the options button sits at 680,466 (100 x 54) in the main window
+            string click = "search --sync --name ^Launcher$ mousemove --window %1 730 493 click 1";
+            Process.Start("xdotool", click).WaitForExit();
+            Assert.True(WaitFor(() => Read(log).Contains("Window SettingsWindow opened") && VisibleWindows() == 2), Read(log));
+            Process.Start("xdotool", click).WaitForExit();
+            Assert.True(WaitFor(() => Read(log).Contains("Window SettingsWindow closed") && VisibleWindows() == 1), Read(log));
+        }
+        finally
+        {
+            launcher.Kill();
+        }
+    }
+
     [Fact]
     public void J20_SelfTestRendersEveryWindowAndExitsWithZero()
     {
