@@ -38,10 +38,12 @@ internal static class TestSupport
         return folder;
     }
 
-    /// <summary>A game folder with the stand-in client, whose version mark is 1.4.0.2.</summary>
+    /// <summary>A game folder with the stand-in client, whose version mark is 1.4.0.2, and its data file.</summary>
     public static string InstalledGameFolder()
     {
         string folder = NewGameFolder();
+        Directory.CreateDirectory(Path.Combine(folder, "Data", "Local"));
+        File.WriteAllText(Path.Combine(folder, "Data", "Local", "Main.bmd"), "data FullUpdate");
         File.WriteAllText(Path.Combine(folder, "fenrevik"), Client);
         GameInstall.MakeExecutable(Path.Combine(folder, "fenrevik"));
         return folder;
