@@ -476,7 +476,7 @@ internal sealed class MiniUpdate
                 }
                 start.FileName = "/bin/sh";
                 start.ArgumentList.Add("-c");
-                start.ArgumentList.Add("while kill -0 \"$1\" 2>/dev/null; do sleep 0.2; done; exec \"$0\"");
+                start.ArgumentList.Add("while kill -0 \"$0\" 2>/dev/null; do sleep 0.2; done; exec \"$1\"");
             }
             start.ArgumentList.Add(Environment.ProcessId.ToString());
             start.ArgumentList.Add(exe);
