@@ -16,7 +16,7 @@ internal static class EmbeddedUpdater
     private const string Script =
         "@echo off\r\n" +
         "rem Launcher update helper: waits for the launcher to end, puts the new files in place and starts it again.\r\n" +
-        "set pid=%1\r\n" +
+        "set pid=%~1\r\n" +
         "set exe=%~2\r\n" +
         ":wait\r\n" +
         "tasklist /FI \"PID eq %pid%\" /NH 2>nul | find \" %pid% \" >nul && (timeout /t 1 /nobreak >nul & goto wait)\r\n" +

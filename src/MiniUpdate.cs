@@ -462,9 +462,10 @@ internal sealed class MiniUpdate
             var start = new ProcessStartInfo { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = GameInstall.Folder };
             if (OS.IsWindows)
             {
+                // cmd /s /c "..." keeps the quotes around each path inside
+                var args = new[] { EmbeddedUpdater.Stage(GameInstall.Folder), Environment.ProcessId.ToString(), exe }.Concat(files);
                 start.FileName = "cmd.exe";
-                start.ArgumentList.Add("/c");
-                start.ArgumentList.Add(EmbeddedUpdater.Stage(GameInstall.Folder));
+                start.Arguments = "/s /c \"" + string.Join(" ", args.Select(arg => "\"" + arg + "\"")) + "\"";
             }
             else
             {
@@ -476,12 +477,9 @@ internal sealed class MiniUpdate
                 start.FileName = "/bin/sh";
                 start.ArgumentList.Add("-c");
                 start.ArgumentList.Add("while kill -0 \"$0\" 2>/dev/null; do sleep 0.2; done; exec \"$1\"");
+                start.ArgumentList.Add(Environment.ProcessId.ToString());
+                start.ArgumentList.Add(exe);
             }
-            start.ArgumentList.Add(Environment.ProcessId.ToString());
-            start.ArgumentList.Add(exe);
-            if (OS.IsWindows)
-                foreach (string file in files)
-                    start.ArgumentList.Add(file);
             Log.Write("Restart on the new launcher: " + exe);
             Process.Start(start)?.Dispose();
         }
