@@ -56,6 +56,12 @@ namespace Launcher
 			};
 			// GridRoot's transparent background makes its whole area hit-testable. HoverBackground
 			// is excluded from hit testing.
+			GridRoot.PointerPressed += (_, e) => {
+				// A left press is handled, so the window does not start a move and the release reaches the card.
+				if (e.GetCurrentPoint(GridRoot).Properties.IsLeftButtonPressed) {
+					e.Handled = true;
+				}
+			};
 			GridRoot.PointerReleased += (_, e) => {
 				// Only the left button counts, and an empty Url does nothing.
 				if (e.InitialPressMouseButton == MouseButton.Left && !string.IsNullOrEmpty(Url)) {

@@ -79,8 +79,12 @@ public class StartTests
             window.RegisterBtn.InnerButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             window.WebBtn.InnerButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             window.DiscordButton.RaiseEvent(new RoutedEventArgs(OnlineButton.ClickEvent));
+            // An unhandled press starts the window's move, and under a window manager the card never sees the release.
+            int unhandledPresses = 0;
+            window.PointerPressed += (_, _) => unhandledPresses++;
             var card = window.News2.TranslatePoint(new Point(60, 20), window).Value;
             window.MouseDown(card, MouseButton.Left);
+            Assert.Equal(0, unhandledPresses);
             window.MouseUp(card, MouseButton.Left);
             string expected = string.Join("\n", Settings.Default.RegisterLink, Settings.Default.WebsiteLink, Settings.Default.DiscordInviteLink, window.News2.Url) + "\n";
             Assert.True(TestSupport.Pump(() => File.Exists(opened) && File.ReadAllText(opened) == expected), File.Exists(opened) ? File.ReadAllText(opened) : "nothing opened");
