@@ -257,7 +257,7 @@ namespace Launcher
 					customSocks5Port = int.Parse(customSocks5PortRead);
 
 				string resolution = GameRegistry.ReadText("Resolution");
-				if (null != resolution)
+				if (null != resolution && int.Parse(resolution) >= 0)
 					Resolution.SelectedItem = Properties.Settings.Default.Resolutions[int.Parse(resolution)];
 
 				string graphics = GameRegistry.ReadText("Graphics");

@@ -168,13 +168,16 @@ public partial class RoundedComboBox : UserControl
         }
 
         // With nothing selected, the first entry is picked without raising SelectionChanged; an
-        // empty list leaves the selection null.
+        // empty list leaves the selection null. A kept selection is looked up again, since the
+        // entries may have moved (-1 when it is gone).
         if (SelectedItem == null && Items.Count > 0)
         {
             SelectedItem = Items[0];
             SelectedText.Content = SelectedItem;
             UpdateSelectionVisuals();
         }
+        else if (SelectedItem != null)
+            _selectedItemIndex = Items.IndexOf(SelectedItem);
 
         // allow scrolling when many items
         if (Items.Count > 10)

@@ -73,12 +73,29 @@ public class SettingsTests
             TestSupport.Click(again, "CANCEL");
             Assert.True(TestSupport.Pump(() => !again.IsVisible));
             Assert.Equal("14", GameRegistry.ReadText("Resolution"));
+
+            // A save with no resolution selected stores -1; the values after it still load.
+            GameRegistry.WriteDword("Resolution", -1);
+            Assert.Equal("OpenGL Legacy", OpenSettings().GraphicsBox.SelectedItem);
         }
         finally
         {
             Settings.Default.TunnelAddresses = addresses;
             listener.Stop();
         }
+    }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void J12_ListKeepsTheIndexOfTheSelectedEntryWhenItsItemsChange()
+    {
+        var list = new RoundedComboBox();
+        list.Items.Add("Germany");
+        list.Items.Add("England");
+        list.RefreshItems();
+        list.SelectedItem = "England";
+        list.Items.Insert(0, "France");
+        list.RefreshItems();
+        Assert.Equal(2, list.SelectedItemIndex);
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
