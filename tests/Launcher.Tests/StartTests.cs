@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -86,8 +87,10 @@ public class StartTests
             window.MouseDown(card, MouseButton.Left);
             Assert.Equal(0, unhandledPresses);
             window.MouseUp(card, MouseButton.Left);
-            string expected = string.Join("\n", Settings.Default.RegisterLink, Settings.Default.WebsiteLink, Settings.Default.DiscordInviteLink, window.News2.Url) + "\n";
-            Assert.True(TestSupport.Pump(() => File.Exists(opened) && File.ReadAllText(opened) == expected), File.Exists(opened) ? File.ReadAllText(opened) : "nothing opened");
+            // Each link opens in its own process, so the lines may come in any order.
+            string[] expected = { Settings.Default.RegisterLink, Settings.Default.WebsiteLink, Settings.Default.DiscordInviteLink, window.News2.Url };
+            Array.Sort(expected);
+            Assert.True(TestSupport.Pump(() => File.Exists(opened) && File.ReadAllLines(opened).Order().SequenceEqual(expected)), File.Exists(opened) ? File.ReadAllText(opened) : "nothing opened");
             window.Close();
         }
         finally
