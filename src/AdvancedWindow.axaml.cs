@@ -24,7 +24,7 @@ namespace Launcher
     private static readonly IBrush MutedBrush = Brush.Parse("#FFADAFC0");
     private static readonly IBrush GoodBrush = Brush.Parse("#4eff00");
     private static readonly IBrush BadBrush = Brush.Parse("#e03364");
-    private readonly List<AdvancedWindow.SettingRow> settingRows = new List<AdvancedWindow.SettingRow>();
+    private readonly List<SettingRow> settingRows = new List<SettingRow>();
     private string clientVersion;
     private string clientExe;
     private int? tdrStored;
@@ -34,8 +34,8 @@ namespace Launcher
     {
       this.InitializeComponent(true);
       this.InitLauncherWindow(this.MainCanvas);
-      this.TdrSlider.ValueChanged += (EventHandler<Avalonia.Controls.Primitives.RangeBaseValueChangedEventArgs>) ((sender, e) => this.UpdateTdrControls());
-      this.PageFileSlider.ValueChanged += (EventHandler<Avalonia.Controls.Primitives.RangeBaseValueChangedEventArgs>) ((sender, e) => this.UpdatePageFileControls());
+      this.TdrSlider.ValueChanged += (sender, e) => this.UpdateTdrControls();
+      this.PageFileSlider.ValueChanged += (sender, e) => this.UpdatePageFileControls();
       // On Windows all tabs stay; elsewhere the Windows and Diagnostics tabs and the reinstall row
       // are hidden.
       if (OS.IsWindows)
@@ -49,22 +49,21 @@ namespace Launcher
     {
       try
       {
-        string exeFullPath = GameInstall.GetExeFullPath();
-        this.clientExe = AdvancedWindow.GameRelativePath(exeFullPath);
+        this.clientExe = AdvancedWindow.GameRelativePath(GameInstall.GetExeFullPath());
         this.clientVersion = GameRegistry.ClientVersion();
       }
       catch (Exception ex)
       {
         Log.Write("Advanced: client version: " + ex.Message);
-        this.clientVersion = (string) null;
+        this.clientVersion = null;
       }
       Log.Write("Advanced: client " + this.clientExe + " " + (this.clientVersion ?? "(version unknown)"));
-      foreach (GameSetting all in AdvancedSettings.All)
+      foreach (GameSetting setting in AdvancedSettings.All)
       {
         // Off Windows, Windows-only settings and the Windows and Diagnostics tabs are left out,
         // matching the tabs hidden in the constructor.
-        if (OS.IsWindows || !all.WindowsOnly && all.Tab != AdvancedTab.Windows && all.Tab != AdvancedTab.Diagnostics)
-          this.AddSettingRow(this.TabPanel(all.Tab), all);
+        if (OS.IsWindows || !setting.WindowsOnly && setting.Tab != AdvancedTab.Windows && setting.Tab != AdvancedTab.Diagnostics)
+          this.AddSettingRow(this.TabPanel(setting.Tab), setting);
       }
       if (OS.IsWindows)
       {
@@ -88,7 +87,7 @@ namespace Launcher
     {
       // IsCheckedChanged fires while the XAML is still loading, before all named panels exist, so
       // the handler waits until every scroll viewer is set.
-      if (this.GameScroll == null || this.WindowsScroll == null || (this.DiagnosticsScroll == null || this.LauncherScroll == null))
+      if (this.GameScroll == null || this.WindowsScroll == null || this.DiagnosticsScroll == null || this.LauncherScroll == null)
         return;
       Log.Write("Advanced: tab " + (sender as Control)?.Name);
       // Exactly one radio button in the group is checked, so exactly one panel ends up visible.
@@ -110,20 +109,20 @@ namespace Launcher
       switch (tab)
       {
         case AdvancedTab.Windows:
-          return (Panel) this.WindowsPanel;
+          return this.WindowsPanel;
         case AdvancedTab.Diagnostics:
-          return (Panel) this.DiagnosticsPanel;
+          return this.DiagnosticsPanel;
         case AdvancedTab.Launcher:
-          return (Panel) this.LauncherPanel;
+          return this.LauncherPanel;
         default:
-          return (Panel) this.GamePanel;
+          return this.GamePanel;
       }
     }
 
     private void AddSettingRow(Panel panel, GameSetting setting)
     {
       Control control;
-      AdvancedWindow.SettingRow row = new AdvancedWindow.SettingRow()
+      SettingRow row = new SettingRow()
       {
         Setting = setting
       };
@@ -131,12 +130,12 @@ namespace Launcher
       // row shows the default and is disabled, and Save skips it.
       bool available = setting.Scope != GameValueScope.PerVersion || this.clientVersion != null;
       int resolved = setting.Default;
-      bool flag = false;
+      bool stored = false;
       if (available)
       {
         try
         {
-          flag = GameRegistry.TryReadDword(setting, this.clientVersion, out resolved);
+          stored = GameRegistry.TryReadDword(setting, this.clientVersion, out resolved);
         }
         catch (Exception ex)
         {
@@ -144,41 +143,41 @@ namespace Launcher
           resolved = setting.Default;
         }
       }
-      Log.Write("Advanced: " + setting.Name + " = " + resolved.ToString() + (flag ? "" : " (default)") + (available ? "" : ", unavailable"));
+      Log.Write("Advanced: " + setting.Name + " = " + resolved + (stored ? "" : " (default)") + (available ? "" : ", unavailable"));
       Grid grid = new Grid();
-      grid.MinHeight = 38.0;
+      grid.MinHeight = RowMinHeight;
       grid.ColumnDefinitions.Add(new ColumnDefinition());
       grid.ColumnDefinitions.Add(new ColumnDefinition()
       {
-        Width = new GridLength(138.0)
+        Width = new GridLength(ControlColumnWidth)
       });
-      grid.Children.Add((Control) this.CreateLabel(setting.Title, setting.Help));
+      grid.Children.Add(this.CreateLabel(setting.Title, setting.Help));
       if (setting.Choices == null)
       {
         row.Toggle = new CheckBox();
-        row.Toggle.Theme = (Avalonia.Styling.ControlTheme) Avalonia.Controls.ResourceNodeExtensions.FindResource((IResourceHost) Avalonia.Application.Current, (object) "MainCheckBoxStyle");
-        row.Toggle.Content = (object) "Enabled";
+        row.Toggle.Theme = (Avalonia.Styling.ControlTheme) Avalonia.Application.Current.FindResource("MainCheckBoxStyle");
+        row.Toggle.Content = "Enabled";
         row.Toggle.FontSize = 12.0;
         row.Toggle.Height = 25.0;
         row.Toggle.Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand);
         row.Toggle.Focusable = false;
         row.Toggle.HorizontalAlignment = HorizontalAlignment.Left;
         row.Toggle.VerticalAlignment = VerticalAlignment.Center;
-        row.Toggle.Click += (EventHandler<RoutedEventArgs>) ((sender, e) => row.Changed = true);
-        control = (Control) row.Toggle;
+        row.Toggle.Click += (sender, e) => row.Changed = true;
+        control = row.Toggle;
       }
       else
       {
         row.List = new RoundedComboBox();
-        row.List.Width = 136.0;
+        row.List.Width = ComboBoxWidth;
         row.List.Height = 30.0;
         row.List.HorizontalAlignment = HorizontalAlignment.Left;
         row.List.VerticalAlignment = VerticalAlignment.Center;
         foreach (KeyValuePair<string, int> choice in setting.Choices)
           row.List.Items.Add(choice.Key);
         row.List.RefreshItems();
-        row.List.SelectionChanged += (EventHandler<Launcher.Controls.SelectionChangedEventArgs>) ((sender, e) => row.Changed = true);
-        control = (Control) row.List;
+        row.List.SelectionChanged += (sender, e) => row.Changed = true;
+        control = row.List;
       }
       AdvancedWindow.ShowRowValue(row, resolved);
       if (!available)
@@ -191,21 +190,21 @@ namespace Launcher
         {
           // Only rows added earlier are found, so a setting must come after the one it depends on
           // in AdvancedSettings.All; otherwise the dependency is silently ignored.
-          AdvancedWindow.SettingRow parent = this.settingRows.Find((Predicate<AdvancedWindow.SettingRow>) (item => item.Setting.Name == setting.DependsOn));
+          SettingRow parent = this.settingRows.Find(item => item.Setting.Name == setting.DependsOn);
           if (parent != null && parent.Toggle != null)
           {
             string reason = "Turn on " + parent.Setting.Title.TrimEnd(':').ToLowerInvariant() + " first";
             // The dependent control follows the parent checkbox. It is called once right away so
             // the initial state matches the parent's loaded value before any click.
-            EventHandler<RoutedEventArgs> cb = (EventHandler<RoutedEventArgs>) ((sender, e) => AdvancedWindow.SetControlAvailable(control, parent.Toggle.IsChecked.GetValueOrDefault(), reason));
+            EventHandler<RoutedEventArgs> cb = (sender, e) => AdvancedWindow.SetControlAvailable(control, parent.Toggle.IsChecked.GetValueOrDefault(), reason);
             parent.Toggle.IsCheckedChanged += cb;
-            cb((object) null, (RoutedEventArgs) null);
+            cb(null, null);
           }
         }
       }
       Grid.SetColumn(control, 1);
       grid.Children.Add(control);
-      panel.Children.Add((Control) grid);
+      panel.Children.Add(grid);
       this.settingRows.Add(row);
     }
 
@@ -213,25 +212,25 @@ namespace Launcher
     {
       control.IsEnabled = available;
       control.Opacity = available ? 1.0 : 0.45;
-      ToolTip.SetTip(control, (object) (available ? (string) null : reason));
+      ToolTip.SetTip(control, available ? null : reason);
       ToolTip.SetShowOnDisabled(control, true);
     }
 
-    private static void ShowRowValue(AdvancedWindow.SettingRow row, int value)
+    private static void ShowRowValue(SettingRow row, int value)
     {
       GameSetting setting = row.Setting;
       if (row.Toggle != null)
       {
-        row.Toggle.IsChecked = new bool?(value != 0);
+        row.Toggle.IsChecked = value != 0;
       }
       else
       {
         // Looks up the stored value among the choices; a value not in the list falls back to the
         // setting's default, and if even that is missing, to the first choice. Example: stored 7
         // with choices {0,1,2} and default 1 shows the entry for 1.
-        int index = Array.FindIndex<KeyValuePair<string, int>>(setting.Choices, (Predicate<KeyValuePair<string, int>>) (choice => choice.Value == value));
+        int index = Array.FindIndex(setting.Choices, choice => choice.Value == value);
         if (index < 0)
-          index = Array.FindIndex<KeyValuePair<string, int>>(setting.Choices, (Predicate<KeyValuePair<string, int>>) (choice => choice.Value == setting.Default));
+          index = Array.FindIndex(setting.Choices, choice => choice.Value == setting.Default);
         row.List.SelectedItem = setting.Choices[Math.Max(0, index)].Key;
       }
       // Showing a value programmatically must not count as a user edit, so the flag is cleared
@@ -244,8 +243,8 @@ namespace Launcher
     {
       TextBlock textBlock = new TextBlock();
       textBlock.Classes.Add("advancedLabel");
-      textBlock.Inlines.Add((Inline) new Avalonia.Controls.Documents.Run(title + " "));
-      textBlock.Inlines.Add((Inline) new InlineUIContainer((Control) new HelpIcon()
+      textBlock.Inlines.Add(new Avalonia.Controls.Documents.Run(title + " "));
+      textBlock.Inlines.Add(new InlineUIContainer(new HelpIcon()
       {
         Text = help
       })
@@ -264,56 +263,56 @@ namespace Launcher
       catch (Exception ex)
       {
         Log.Write("Advanced: TDR: " + ex.Message);
-        this.tdrStored = new int?();
+        this.tdrStored = null;
       }
-      Log.Write("Advanced: TDR delay " + (this.tdrStored.HasValue ? this.tdrStored.Value.ToString() + " s" : "not set"));
-      this.TdrCurrentText.Text = this.tdrStored.HasValue ? "Current: " + this.tdrStored.Value.ToString() + " s" : "Current: " + 2.ToString() + " s (default)";
+      Log.Write("Advanced: TDR delay " + (this.tdrStored.HasValue ? this.tdrStored.Value + " s" : "not set"));
+      this.TdrCurrentText.Text = this.tdrStored.HasValue ? "Current: " + this.tdrStored.Value + " s" : "Current: 2 s (default)";
       this.TdrSlider.Minimum = 2.0;
       this.TdrSlider.Maximum = 30.0;
       // An unset TDR delay counts as the Windows default of 2 s; stored values outside 2-30 are
       // clamped to the slider range.
-      this.TdrSlider.Value = (double) AdvancedWindow.Clamp(this.tdrStored.GetValueOrDefault(2), 2, 30);
+      this.TdrSlider.Value = AdvancedWindow.Clamp(this.tdrStored.GetValueOrDefault(2), 2, 30);
       this.UpdateTdrControls();
     }
 
     private void UpdateTdrControls()
     {
-      int num = (int) this.TdrSlider.Value;
-      this.TdrValueText.Text = num.ToString() + " s";
+      int seconds = (int) this.TdrSlider.Value;
+      this.TdrValueText.Text = seconds + " s";
       // Apply is enabled only when the slider differs from the stored value, with "not set"
       // compared as 2.
-      AdvancedWindow.SetButtonEnabled(this.TdrApplyButton, num != this.tdrStored.GetValueOrDefault(2));
+      AdvancedWindow.SetButtonEnabled(this.TdrApplyButton, seconds != this.tdrStored.GetValueOrDefault(2));
       this.TdrStatusText.Text = WindowsTweaks.TdrRestartPending ? "Restart the PC to apply" : "";
     }
 
     private void TdrApply_Click(object sender, RoutedEventArgs e)
     {
-      int num = (int) this.TdrSlider.Value;
-      string err = WindowsTweaks.WriteTdrDelay(new int?(num));
+      int seconds = (int) this.TdrSlider.Value;
+      string err = WindowsTweaks.WriteTdrDelay(seconds);
       // Reloads from the system even when the write failed, so the slider and status show what is
       // actually stored.
       this.LoadTdr();
       if (err != null)
-        MessageWindow.ShowMessage((LauncherWindow) this, "Not applied", err);
+        MessageWindow.ShowMessage(this, "Not applied", err);
       else
-        MessageWindow.ShowMessage((LauncherWindow) this, "Restart required", "The TDR timeout is set to " + num.ToString() + " seconds. Restart your PC to apply it.");
+        MessageWindow.ShowMessage(this, "Restart required", "The TDR timeout is set to " + seconds + " seconds. Restart your PC to apply it.");
     }
 
     private void TdrReset_Click(object sender, RoutedEventArgs e)
     {
       if (!this.tdrStored.HasValue)
       {
-        MessageWindow.ShowMessage((LauncherWindow) this, "Nothing to reset", "The TDR timeout is already the Windows default of " + 2.ToString() + " seconds.");
+        MessageWindow.ShowMessage(this, "Nothing to reset", "The TDR timeout is already the Windows default of 2 seconds.");
       }
       else
       {
         // Writing null removes the delay value so Windows falls back to its own default.
-        string err = WindowsTweaks.WriteTdrDelay(new int?());
+        string err = WindowsTweaks.WriteTdrDelay(null);
         this.LoadTdr();
         if (err != null)
-          MessageWindow.ShowMessage((LauncherWindow) this, "Not applied", err);
+          MessageWindow.ShowMessage(this, "Not applied", err);
         else
-          MessageWindow.ShowMessage((LauncherWindow) this, "Restart required", "The TDR timeout is back to the Windows default of " + 2.ToString() + " seconds. Restart your PC to apply it.");
+          MessageWindow.ShowMessage(this, "Restart required", "The TDR timeout is back to the Windows default of 2 seconds. Restart your PC to apply it.");
       }
     }
 
@@ -326,10 +325,10 @@ namespace Launcher
       catch (Exception ex)
       {
         Log.Write("Advanced: page file: " + ex.Message);
-        this.pageFile = (PageFileState) null;
+        this.pageFile = null;
       }
       if (this.pageFile != null)
-        Log.Write("Advanced: page file on " + this.pageFile.Drive + ": current " + this.pageFile.CurrentMb.ToString() + " MB (" + this.pageFile.CurrentOnDriveMb.ToString() + " MB on the drive), set " + this.pageFile.ConfiguredInitialMb.ToString() + "-" + this.pageFile.ConfiguredMaxMb.ToString() + " MB" + (this.pageFile.SystemManaged ? ", auto" : "") + ", free " + this.pageFile.FreeOnDriveMb.ToString() + " MB, RAM " + this.pageFile.RamGb.ToString() + " GB");
+        Log.Write("Advanced: page file on " + this.pageFile.Drive + ": current " + this.pageFile.CurrentMb + " MB (" + this.pageFile.CurrentOnDriveMb + " MB on the drive), set " + this.pageFile.ConfiguredInitialMb + "-" + this.pageFile.ConfiguredMaxMb + " MB" + (this.pageFile.SystemManaged ? ", auto" : "") + ", free " + this.pageFile.FreeOnDriveMb + " MB, RAM " + this.pageFile.RamGb + " GB");
       if (this.pageFile == null)
       {
         this.PageFileCurrentText.Text = "Current: unknown";
@@ -346,11 +345,11 @@ namespace Launcher
         else
           this.PageFileCurrentText.Text = "Current: " + AdvancedWindow.FormatGb(this.pageFile.CurrentMb) + (this.pageFile.SystemManaged ? " (auto)" : "");
         this.PageFileSlider.Minimum = 1.0;
-        this.PageFileSlider.Maximum = (double) WindowsTweaks.PageFileSliderMaxGb(this.pageFile);
+        this.PageFileSlider.Maximum = WindowsTweaks.PageFileSliderMaxGb(this.pageFile);
         // The slider starts at the configured maximum, or the current size on the drive when no
         // maximum is set. Example: 6144 MB rounds to 6 GB, then is clamped to 1..max.
-        long num = this.pageFile.ConfiguredMaxMb > 0L ? this.pageFile.ConfiguredMaxMb : this.pageFile.CurrentOnDriveMb;
-        this.PageFileSlider.Value = (double) AdvancedWindow.Clamp((int) Math.Round((double) num / 1024.0), (int) this.PageFileSlider.Minimum, (int) this.PageFileSlider.Maximum);
+        long sizeMb = this.pageFile.ConfiguredMaxMb > 0L ? this.pageFile.ConfiguredMaxMb : this.pageFile.CurrentOnDriveMb;
+        this.PageFileSlider.Value = AdvancedWindow.Clamp((int) Math.Round(sizeMb / 1024.0), (int) this.PageFileSlider.Minimum, (int) this.PageFileSlider.Maximum);
         this.PageFileSlider.IsEnabled = true;
         this.UpdatePageFileControls();
       }
@@ -358,21 +357,21 @@ namespace Launcher
 
     private void UpdatePageFileControls()
     {
-      int num = (int) this.PageFileSlider.Value;
-      this.PageFileValueText.Text = num.ToString() + " GB";
+      int sizeGb = (int) this.PageFileSlider.Value;
+      this.PageFileValueText.Text = sizeGb + " GB";
       if (this.pageFile == null)
         return;
       // A size counts as already applied only when the file is fixed (initial equals max) at
       // exactly that size; a system-managed file always allows Apply.
-      AdvancedWindow.SetButtonEnabled(this.PageFileApplyButton, !this.IsFixedPageFile(num));
+      AdvancedWindow.SetButtonEnabled(this.PageFileApplyButton, !this.IsFixedPageFile(sizeGb));
       this.PageFileStatusText.Text = this.pageFile.RestartPending ? "Restart the PC to apply" : "";
     }
 
     private bool IsFixedPageFile(int sizeGb)
     {
       // Example: 8 GB gives 8192 MB, which must equal both the configured initial and max sizes.
-      long num = sizeGb * 1024L;
-      return !this.pageFile.SystemManaged && this.pageFile.ConfiguredInitialMb == num && this.pageFile.ConfiguredMaxMb == num;
+      long sizeMb = sizeGb * 1024L;
+      return !this.pageFile.SystemManaged && this.pageFile.ConfiguredInitialMb == sizeMb && this.pageFile.ConfiguredMaxMb == sizeMb;
     }
 
     private void PageFileApply_Click(object sender, RoutedEventArgs e)
@@ -385,9 +384,9 @@ namespace Launcher
       // Reset sets a fixed page file equal to the RAM size; it is refused when RAM is unknown, and
       // skipped only when that size is already set and no restart is pending.
       if (this.pageFile == null || this.pageFile.RamGb <= 0)
-        MessageWindow.ShowMessage((LauncherWindow) this, "Not applied", "Couldn't find out how much memory this PC has.");
+        MessageWindow.ShowMessage(this, "Not applied", "Couldn't find out how much memory this PC has.");
       else if (this.IsFixedPageFile(this.pageFile.RamGb) && !this.pageFile.RestartPending)
-        MessageWindow.ShowMessage((LauncherWindow) this, "Nothing to reset", "The page file is already " + this.pageFile.RamGb.ToString() + " GB, the size of your RAM.");
+        MessageWindow.ShowMessage(this, "Nothing to reset", "The page file is already " + this.pageFile.RamGb + " GB, the size of your RAM.");
       else
         this.ApplyPageFile(this.pageFile.RamGb);
     }
@@ -400,16 +399,16 @@ namespace Launcher
       string err = WindowsTweaks.WritePageFile(sizeGb);
       this.LoadPageFile();
       if (err != null)
-        MessageWindow.ShowMessage((LauncherWindow) this, "Not applied", err);
+        MessageWindow.ShowMessage(this, "Not applied", err);
       else
-        MessageWindow.ShowMessage((LauncherWindow) this, "Restart required", "The page file on " + drive + " is set to " + sizeGb.ToString() + " GB. Restart your PC to apply it.");
+        MessageWindow.ShowMessage(this, "Restart required", "The page file on " + drive + " is set to " + sizeGb + " GB. Restart your PC to apply it.");
     }
 
     private void LoadDiagnostics()
     {
       int crashCount = 0;
-      bool flag = this.clientVersion != null;
-      if (flag)
+      bool countRead = this.clientVersion != null;
+      if (countRead)
       {
         try
         {
@@ -418,21 +417,21 @@ namespace Launcher
         }
         catch (Exception)
         {
-          flag = false;
+          countRead = false;
         }
       }
-      this.CrashCountText.Text = flag ? crashCount.ToString() : "n/a";
-      string lastCrash = (string) null;
+      this.CrashCountText.Text = countRead ? crashCount.ToString() : "n/a";
+      string lastCrash = null;
       try
       {
-        lastCrash = GameRegistry.ReadConfigText("LastCrash");
+        lastCrash = GameRegistry.ReadConfigText(AdvancedSettings.LastCrashValue);
       }
       catch (Exception ex)
       {
         Log.Write("Advanced: last crash: " + ex.Message);
-        lastCrash = (string) null;
+        lastCrash = null;
       }
-      Log.Write("Advanced: crash count " + (flag ? crashCount.ToString() : "n/a") + ", last crash: " + (lastCrash ?? "(none)"));
+      Log.Write("Advanced: crash count " + (countRead ? crashCount.ToString() : "n/a") + ", last crash: " + (lastCrash ?? "(none)"));
       if (string.IsNullOrWhiteSpace(lastCrash))
       {
         // A positive count with no text means crashes happened but no details were stored.
@@ -444,14 +443,14 @@ namespace Launcher
         this.LastCrashText.Text = lastCrash.Trim() + this.CrashCountVersionNote(lastCrash);
         this.LastCrashText.Foreground = AdvancedWindow.TextBrush;
       }
-      List<string> compatibilityFlags = (List<string>) null;
+      List<string> compatibilityFlags = null;
       try
       {
         compatibilityFlags = WindowsTweaks.FindCompatibilityFlags();
       }
       catch (Exception)
       {
-        compatibilityFlags = (List<string>) null;
+        compatibilityFlags = null;
       }
       if (compatibilityFlags == null)
       {
@@ -469,7 +468,7 @@ namespace Launcher
       {
         this.CompatStatusText.Text = "Found";
         this.CompatStatusText.Foreground = AdvancedWindow.BadBrush;
-        this.CompatWarningText.Text = string.Join("\n", (IEnumerable<string>) compatibilityFlags) + "\nThese settings can make the game crash. Clear them in Properties > Compatibility.";
+        this.CompatWarningText.Text = string.Join("\n", compatibilityFlags) + "\nThese settings can make the game crash. Clear them in Properties > Compatibility.";
         this.CompatWarning.IsVisible = true;
       }
     }
@@ -486,7 +485,7 @@ namespace Launcher
     {
       if (this.clientVersion == null)
       {
-        MessageWindow.ShowMessage((LauncherWindow) this, "Not applied", "The game client (Main.exe) was not found.");
+        MessageWindow.ShowMessage(this, "Not applied", "The game client (Main.exe) was not found.");
       }
       else
       {
@@ -496,7 +495,7 @@ namespace Launcher
         }
         catch (Exception ex)
         {
-          MessageWindow.ShowMessage((LauncherWindow) this, "Not applied", ex.Message);
+          MessageWindow.ShowMessage(this, "Not applied", ex.Message);
         }
         // Reloads even after a failed write so the shown count matches storage.
         this.LoadDiagnostics();
@@ -527,26 +526,25 @@ namespace Launcher
           notApplied.Add("memory profile (" + this.ClientMissingReason() + ")");
         // The low-RAM preset switches OpenGL to OpenGL Legacy, while the FPS and default presets
         // switch the other way; other graphics values are left alone.
-        if (GameRegistry.ReadConfigText("Graphics") == "OpenGL")
+        if (GameRegistry.ReadConfigText(AdvancedSettings.GraphicsValue) == AdvancedSettings.GraphicsOpenGL)
         {
-          GameRegistry.WriteConfigText("Graphics", "OpenGL Legacy");
+          GameRegistry.WriteConfigText(AdvancedSettings.GraphicsValue, AdvancedSettings.GraphicsOpenGLLegacy);
           changed.Add("graphics OpenGL Legacy");
         }
-        GameRegistry.WriteConfigText("GraphicLevel", "Low");
+        GameRegistry.WriteConfigText(AdvancedSettings.GraphicLevelValue, AdvancedSettings.GraphicLevelLow);
         changed.Add("graphics level Low");
         // Signals to whoever opened the window that graphics options were rewritten.
         this.GraphicsChanged = true;
       }
       catch (Exception ex)
       {
-        MessageWindow.ShowMessage((LauncherWindow) this, "Not applied", ex.Message);
+        MessageWindow.ShowMessage(this, "Not applied", ex.Message);
         return;
       }
-      string message = "Changed: " + string.Join(", ", (IEnumerable<string>) changed) + ".";
+      string message = "Changed: " + string.Join(", ", changed) + ".";
       if (notApplied.Count > 0)
-        message = message + "\nNot changed: " + string.Join(", ", (IEnumerable<string>) notApplied) + ".";
-      string str = message + "\nIt applies the next time the game starts.";
-      MessageWindow.ShowMessage((LauncherWindow) this, "Low RAM preset applied", str);
+        message = message + "\nNot changed: " + string.Join(", ", notApplied) + ".";
+      MessageWindow.ShowMessage(this, "Low RAM preset applied", message + "\nIt applies the next time the game starts.");
     }
 
     private void FpsBoostPreset_Click(object sender, RoutedEventArgs e)
@@ -579,25 +577,24 @@ namespace Launcher
         }
         else
           notApplied.Add((OS.IsWindows ? "memory profile, MSAA, application monitor and render data audit" : "memory profile and MSAA") + " (" + this.ClientMissingReason() + ")");
-        if (GameRegistry.ReadConfigText("Graphics") == "OpenGL Legacy")
+        if (GameRegistry.ReadConfigText(AdvancedSettings.GraphicsValue) == AdvancedSettings.GraphicsOpenGLLegacy)
         {
-          GameRegistry.WriteConfigText("Graphics", "OpenGL");
+          GameRegistry.WriteConfigText(AdvancedSettings.GraphicsValue, AdvancedSettings.GraphicsOpenGL);
           changed.Add("graphics OpenGL");
         }
-        GameRegistry.WriteConfigText("GraphicLevel", "Low");
+        GameRegistry.WriteConfigText(AdvancedSettings.GraphicLevelValue, AdvancedSettings.GraphicLevelLow);
         changed.Add("graphics level Low");
         this.GraphicsChanged = true;
       }
       catch (Exception ex)
       {
-        MessageWindow.ShowMessage((LauncherWindow) this, "Not applied", ex.Message);
+        MessageWindow.ShowMessage(this, "Not applied", ex.Message);
         return;
       }
-      string message = "Changed: " + string.Join(", ", (IEnumerable<string>) changed) + ".";
+      string message = "Changed: " + string.Join(", ", changed) + ".";
       if (notApplied.Count > 0)
-        message = message + "\nNot changed: " + string.Join(", ", (IEnumerable<string>) notApplied) + ".";
-      string str = message + "\nIt applies the next time the game starts.";
-      MessageWindow.ShowMessage((LauncherWindow) this, "FPS boost preset applied", str);
+        message = message + "\nNot changed: " + string.Join(", ", notApplied) + ".";
+      MessageWindow.ShowMessage(this, "FPS boost preset applied", message + "\nIt applies the next time the game starts.");
     }
 
     private void DefaultPreset_Click(object sender, RoutedEventArgs e)
@@ -606,51 +603,50 @@ namespace Launcher
       List<string> notApplied = new List<string>();
       try
       {
-        foreach (GameSetting all in AdvancedSettings.All)
+        foreach (GameSetting setting in AdvancedSettings.All)
         {
           // Windows and Launcher tab settings and manual-only settings keep their values; the rest
           // are deleted so the game uses its defaults.
-          if (all.Tab != AdvancedTab.Windows && all.Tab != AdvancedTab.Launcher && !all.ManualOnly)
+          if (setting.Tab != AdvancedTab.Windows && setting.Tab != AdvancedTab.Launcher && !setting.ManualOnly)
           {
-            if (all.Scope == GameValueScope.PerVersion && this.clientVersion == null)
+            if (setting.Scope == GameValueScope.PerVersion && this.clientVersion == null)
             {
-              string title = all.Title.TrimEnd(':');
+              string title = setting.Title.TrimEnd(':');
               // Lowercases the first letter of the title for the message; a title that is empty
               // after trimming ':' would throw here.
               notApplied.Add(char.ToLowerInvariant(title[0]).ToString() + title.Substring(1));
             }
             else
-              this.ResetGameSetting(all);
+              this.ResetGameSetting(setting);
           }
         }
         changed.Add(OS.IsWindows ? "settings on the GAME and DIAGNOSTICS tabs back to defaults, except shaders" : "game settings back to defaults, except shaders");
-        if (GameRegistry.ReadConfigText("Graphics") == "OpenGL Legacy")
+        if (GameRegistry.ReadConfigText(AdvancedSettings.GraphicsValue) == AdvancedSettings.GraphicsOpenGLLegacy)
         {
-          GameRegistry.WriteConfigText("Graphics", "OpenGL");
+          GameRegistry.WriteConfigText(AdvancedSettings.GraphicsValue, AdvancedSettings.GraphicsOpenGL);
           changed.Add("graphics OpenGL");
         }
         string defaultLevel = Properties.Settings.Default.GraphicsLevelDefault;
-        GameRegistry.WriteConfigText("GraphicLevel", defaultLevel);
+        GameRegistry.WriteConfigText(AdvancedSettings.GraphicLevelValue, defaultLevel);
         changed.Add("graphics level " + defaultLevel);
         this.GraphicsChanged = true;
       }
       catch (Exception ex)
       {
-        MessageWindow.ShowMessage((LauncherWindow) this, "Not applied", ex.Message);
+        MessageWindow.ShowMessage(this, "Not applied", ex.Message);
         return;
       }
-      string message = "Changed: " + string.Join(", ", (IEnumerable<string>) changed) + ".";
+      string message = "Changed: " + string.Join(", ", changed) + ".";
       if (notApplied.Count > 0)
-        message = message + "\nNot changed: " + string.Join(", ", (IEnumerable<string>) notApplied) + " (" + this.ClientMissingReason() + ").";
-      string str = message + "\nIt applies the next time the game starts.";
-      MessageWindow.ShowMessage((LauncherWindow) this, "Default preset applied", str);
+        message = message + "\nNot changed: " + string.Join(", ", notApplied) + " (" + this.ClientMissingReason() + ").";
+      MessageWindow.ShowMessage(this, "Default preset applied", message + "\nIt applies the next time the game starts.");
     }
 
     private void SetGameSetting(string name, int value)
     {
       GameSetting setting = AdvancedSettings.Find(name);
       GameRegistry.WriteDword(setting, this.clientVersion, value);
-      AdvancedWindow.SettingRow row = this.settingRows.Find((Predicate<AdvancedWindow.SettingRow>) (item => item.Setting == setting));
+      SettingRow row = this.settingRows.Find(item => item.Setting == setting);
       // Rows not shown on this platform have no control, so only storage is updated.
       if (row == null)
         return;
@@ -660,7 +656,7 @@ namespace Launcher
     private void ResetGameSetting(GameSetting setting)
     {
       GameRegistry.DeleteValue(setting, this.clientVersion);
-      AdvancedWindow.SettingRow row = this.settingRows.Find((Predicate<AdvancedWindow.SettingRow>) (item => item.Setting == setting));
+      SettingRow row = this.settingRows.Find(item => item.Setting == setting);
       if (row == null)
         return;
       AdvancedWindow.ShowRowValue(row, setting.Default);
@@ -671,7 +667,7 @@ namespace Launcher
       string exePath = GameInstall.GetExeFullPath();
       if (!File.Exists(exePath))
       {
-        MessageWindow.ShowMessage((LauncherWindow) this, "Not sent", "The game client (Main.exe) was not found.");
+        MessageWindow.ShowMessage(this, "Not sent", "The game client (Main.exe) was not found.");
       }
       else
       {
@@ -681,7 +677,7 @@ namespace Launcher
         string logDir = Path.Combine(GameInstall.Folder, "Log");
         // Event log collection runs off the UI thread; the client is started only if saving
         // succeeded.
-        string err = await Task.Run<string>((Func<string>) (() => WindowsEventLogs.SaveTo(logDir, summary)));
+        string err = await Task.Run(() => WindowsEventLogs.SaveTo(logDir, summary));
         if (err == null)
           err = AdvancedWindow.StartSendLogs(exePath);
         // The window may be closed while awaiting, so its controls are left untouched then.
@@ -690,8 +686,8 @@ namespace Launcher
         AdvancedWindow.SetButtonEnabled(this.SendLogsButton, true);
         if (err != null)
         {
-          AdvancedWindow.ShowLogsStatus(this.SendLogsStatusText, (string) null);
-          MessageWindow.ShowMessage((LauncherWindow) this, "Not sent", err);
+          AdvancedWindow.ShowLogsStatus(this.SendLogsStatusText, null);
+          MessageWindow.ShowMessage(this, "Not sent", err);
         }
         else
           AdvancedWindow.ShowLogsStatus(this.SendLogsStatusText, "The game is sending the logs and will close by itself.");
@@ -703,15 +699,15 @@ namespace Launcher
       string exeFullPath = GameInstall.GetExeFullPath();
       if (!File.Exists(exeFullPath))
       {
-        MessageWindow.ShowMessage((LauncherWindow) this, "Not sent", "The game client (Main.exe) was not found.");
+        MessageWindow.ShowMessage(this, "Not sent", "The game client (Main.exe) was not found.");
       }
       else
       {
         string err = AdvancedWindow.StartSendLogs(exeFullPath);
         if (err != null)
         {
-          AdvancedWindow.ShowLogsStatus(this.SendGameLogsStatusText, (string) null);
-          MessageWindow.ShowMessage((LauncherWindow) this, "Not sent", err);
+          AdvancedWindow.ShowLogsStatus(this.SendGameLogsStatusText, null);
+          MessageWindow.ShowMessage(this, "Not sent", err);
         }
         else
           AdvancedWindow.ShowLogsStatus(this.SendGameLogsStatusText, "The game is sending its logs and will close by itself.");
@@ -726,7 +722,7 @@ namespace Launcher
         psi.WorkingDirectory = GameInstall.Folder;
         // The launcher does not wait for or track the client; the handle is released at once.
         System.Diagnostics.Process.Start(psi)?.Dispose();
-        return (string) null;
+        return null;
       }
       catch (Exception ex)
       {
@@ -749,13 +745,13 @@ namespace Launcher
         return;
       if (formInstance.IsUpdating)
       {
-        MessageWindow.ShowMessage((LauncherWindow) this, "Reinstall", "The launcher is updating the game right now. Try again when the update is over.");
+        MessageWindow.ShowMessage(this, "Reinstall", "The launcher is updating the game right now. Try again when the update is over.");
       }
       else
       {
         // Reinstall is blocked while the main window is updating; it only closes this window after
         // the user confirms the repair dialog, and the owner acts on ReinstallRequested.
-        if (!new RepairWindow().ShowDialogBlocking((LauncherWindow) this).GetValueOrDefault())
+        if (!new RepairWindow().ShowDialogBlocking(this).GetValueOrDefault())
           return;
         this.ReinstallRequested = true;
         this.closeAdvancedWindow();
@@ -774,7 +770,7 @@ namespace Launcher
     private string ReportSummary(string exePath)
     {
       StringBuilder stringBuilder = new StringBuilder();
-      stringBuilder.Append("Windows event logs saved by the launcher (Advanced > Windows) at ").Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", (IFormatProvider) CultureInfo.InvariantCulture)).Append('\n');
+      stringBuilder.Append("Windows event logs saved by the launcher (Advanced > Windows) at ").Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)).Append('\n');
       stringBuilder.Append("Client: ").Append(AdvancedWindow.GameRelativePath(exePath)).Append(' ').Append(this.clientVersion ?? "(version unknown)").Append('\n');
       try
       {
@@ -784,14 +780,14 @@ namespace Launcher
       catch (Exception)
       {
       }
-      foreach (AdvancedWindow.SettingRow settingRow in this.settingRows)
+      foreach (SettingRow settingRow in this.settingRows)
       {
         // Reports what the controls show, including unsaved edits, not what is stored.
         string value = settingRow.Toggle != null ? (settingRow.Toggle.IsChecked.GetValueOrDefault() ? "on" : "off") : settingRow.List.SelectedItem;
         stringBuilder.Append(settingRow.Setting.Title).Append(' ').Append(value).Append('\n');
       }
       stringBuilder.Append("Crash count: ").Append(this.CrashCountText.Text).Append('\n');
-      stringBuilder.Append("TDR timeout: ").Append(this.tdrStored.HasValue ? this.tdrStored.Value.ToString() + " s" : 2.ToString() + " s (default)").Append(WindowsTweaks.TdrRestartPending ? ", restart pending" : "").Append('\n');
+      stringBuilder.Append("TDR timeout: ").Append(this.tdrStored.HasValue ? this.tdrStored.Value + " s" : "2 s (default)").Append(WindowsTweaks.TdrRestartPending ? ", restart pending" : "").Append('\n');
       if (this.pageFile != null)
         stringBuilder.Append("Page file: ").Append(AdvancedWindow.FormatGb(this.pageFile.CurrentMb)).Append(this.pageFile.SystemManaged ? " (auto)" : "").Append(this.pageFile.ConfiguredMaxMb > 0L ? ", set to " + AdvancedWindow.FormatGb(this.pageFile.ConfiguredMaxMb) + " on " + this.pageFile.Drive : "").Append(", RAM ").Append(this.pageFile.RamGb).Append(" GB\n");
       stringBuilder.Append("Compatibility flags: ").Append(this.CompatStatusText.Text).Append('\n');
@@ -814,9 +810,9 @@ namespace Launcher
 
     private static string FormatGb(long megabytes)
     {
-      double num = (double) megabytes / 1024.0;
+      double gigabytes = megabytes / 1024.0;
       // Below 10 GB one decimal is kept: 1536 MB gives "1.5 GB", 12800 MB gives "13 GB".
-      return num.ToString(num < 10.0 ? "0.#" : "0", (IFormatProvider) CultureInfo.InvariantCulture) + " GB";
+      return gigabytes.ToString(gigabytes < 10.0 ? "0.#" : "0", CultureInfo.InvariantCulture) + " GB";
     }
 
     private void closeAdvancedWindow()
@@ -838,7 +834,7 @@ namespace Launcher
     {
       try
       {
-        foreach (AdvancedWindow.SettingRow settingRow in this.settingRows)
+        foreach (SettingRow settingRow in this.settingRows)
         {
           // Only rows the user touched are written, and per-version rows are skipped when the
           // client version is unknown. A failure stops the loop, so rows before it stay written
@@ -849,7 +845,7 @@ namespace Launcher
       }
       catch (Exception ex)
       {
-        MessageWindow.ShowMessage((LauncherWindow) this, "Not saved", ex.Message);
+        MessageWindow.ShowMessage(this, "Not saved", ex.Message);
         return;
       }
       this.closeAdvancedWindow();
