@@ -17,7 +17,7 @@ namespace Launcher
         private Avalonia.Controls.TrayIcon MainNotifyIcon;
 
         private MiniUpdate updater = new MiniUpdate();
-        private bool IsMinimized;                       // If the launcher is minimized or not
+        private bool isWindowed;                        // If the game runs windowed or not
         private bool isDragging;
         private bool effectsPaused;
         private bool onlineCheckRunning;                // Guards against overlapping online-state checks
@@ -82,7 +82,7 @@ namespace Launcher
 
                 CheckRegistryPath();
                 UpdateTunnelAddress();
-                CheckMinimized();                       // Load the WinMode Checkbox state from registry value
+                CheckWindowMode();                      // Load the WinMode Checkbox state from registry value
                 // Set before RefreshStartButton and the first tick, but after the registry setup
                 // steps.
                 _FormInstance = this;
@@ -114,7 +114,7 @@ namespace Launcher
 
         private void CreateNotifyIcon()
         {
-            // No tray icon on other platforms, so Minimaze just minimises there.
+            // No tray icon on other platforms, so Minimize just minimises there.
             if (!OS.IsWindows) return;
             try
             {
@@ -213,31 +213,31 @@ namespace Launcher
         {
             try
             {
-                string TunnelString = GameRegistry.ReadText("Tunnel");
+                string tunnel = GameRegistry.ReadText("Tunnel");
 
-                if (TunnelString == null)
+                if (tunnel == null)
                     return;
 
-                // Make sure the Tunnels and TunnelAddress are collecitons of type string.
-                System.Collections.Specialized.StringCollection TunnelAddress = Settings.Default.TunnelAddresses;
-                int num = Settings.Default.Tunnels.IndexOf(TunnelString);
+                // Make sure the Tunnels and TunnelAddresses are collections of type string.
+                System.Collections.Specialized.StringCollection tunnelAddresses = Settings.Default.TunnelAddresses;
+                int index = Settings.Default.Tunnels.IndexOf(tunnel);
 
                 // The tunnel name must sit at an index that also exists in TunnelAddresses; the
                 // two lists are matched by position.
-                if (num < 0 || num >= TunnelAddress.Count)
+                if (index < 0 || index >= tunnelAddresses.Count)
                     return;
 
                 // Written only when it differs, to avoid needless registry writes.
-                if (GameRegistry.ReadText("TunnelAddress") != TunnelAddress[num])
-                    GameRegistry.WriteString("TunnelAddress", TunnelAddress[num]);
+                if (GameRegistry.ReadText("TunnelAddress") != tunnelAddresses[index])
+                    GameRegistry.WriteString("TunnelAddress", tunnelAddresses[index]);
             }
             catch (Exception) { }
         }
 
         // Check what the Windows Mode value is Fullscrenn or Windowed.
-        private void CheckMinimized()
+        private void CheckWindowMode()
         {
-            string WinMode = "1";
+            string windowMode = "1";
 
             try
             {
@@ -247,14 +247,12 @@ namespace Launcher
                 if (current == null) // The key didn't exist so we created it as " 1 "
                     GameRegistry.WriteDword("WindowMode", 1);
                 else
-                    WinMode = current;                        // return the key string value
+                    windowMode = current;                     // return the key string value
             }
-            catch (Exception) { WinMode = "1"; }
+            catch (Exception) { windowMode = "1"; }
 
-            // IsMinimized records the windowed state, not whether the launcher window is
-            // minimised.
-            if (WinMode == "1") { IsMinimized = true; this.WinMode.IsChecked = true; }
-            else { IsMinimized = false; this.WinMode.IsChecked = false; }
+            if (windowMode == "1") { isWindowed = true; WinMode.IsChecked = true; }
+            else { isWindowed = false; WinMode.IsChecked = false; }
         }
 
         protected override void OnDragStarted()
@@ -291,16 +289,16 @@ namespace Launcher
         private void SetWinMode()
         {
             // Flips the stored value from the current flag, so the flag must match the checkbox,
-            // as set by CheckMinimized.
-            if (!IsMinimized)
+            // as set by CheckWindowMode.
+            if (!isWindowed)
             {
                 GameRegistry.WriteDword("WindowMode", 1);
-                IsMinimized = true;
+                isWindowed = true;
             }
             else
             {
                 GameRegistry.WriteDword("WindowMode", 0);
-                IsMinimized = false;
+                isWindowed = false;
             }
         }
 
@@ -359,10 +357,10 @@ namespace Launcher
 
         private void minimaze_btn_Click(object sender, RoutedEventArgs e)
         {
-            Minimaze();
+            Minimize();
         }
 
-        private void Minimaze()
+        private void Minimize()
         {
             WindowState = WindowState.Minimized;
             // Hide only when a tray icon exists; without one the window stays on the taskbar as a
@@ -509,7 +507,7 @@ namespace Launcher
         }
 
         // Check Port for Online Check, use a 1 second timeout per attempt.
-        private async Task checkPort(String Ip, int Port, Avalonia.Controls.Label LB)
+        private async Task checkPort(string host, int port, Avalonia.Controls.Label statusLabel)
         {
             // The timer can tick again while a previous check is still awaiting; a running check
             // makes the new tick return at once instead of racing to write the label.
@@ -526,19 +524,19 @@ namespace Launcher
                 {
                     if (attempt > 0)
                         await Task.Delay(OnlineCheckRetryInterval_ms);
-                    var ping = await TcpPing.SendAsync(Ip, Port, OnlineCheckTimeout_ms, System.Threading.CancellationToken.None);
+                    var ping = await TcpPing.SendAsync(host, port, OnlineCheckTimeout_ms, System.Threading.CancellationToken.None);
                     online = ping.Success;
                 }
 
                 if (online)
                 {
-                    LB.Content = "Online";
-                    LB.Foreground = Avalonia.Media.Brush.Parse("#4eff00");
+                    statusLabel.Content = "Online";
+                    statusLabel.Foreground = Avalonia.Media.Brush.Parse("#4eff00");
                 }
                 else
                 {
-                    LB.Content = "Offline";
-                    LB.Foreground = Avalonia.Media.Brush.Parse("#e03364");
+                    statusLabel.Content = "Offline";
+                    statusLabel.Foreground = Avalonia.Media.Brush.Parse("#e03364");
                 }
             }
             catch (Exception)
