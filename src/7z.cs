@@ -538,7 +538,7 @@ internal sealed class SevenZipArchive : IDisposable
         int id = reader.Byte();
         if (id == IdNumUnpackStream)
         {
-            foreach (Folder folder in info.Folders) folder.UnpackStreams = (int)reader.Count();
+            foreach (Folder folder in info.Folders) folder.UnpackStreams = reader.Count();
             id = reader.Byte();
         }
         bool hasSizes = id == IdSize;

@@ -68,10 +68,10 @@ namespace Launcher
             var area = MessageText.DesiredSize;
             // Positive only when the wrapped text is taller than the space left inside the fixed
             // window, e.g. 230 - 180 = 50 extra pixels.
-            var textAreaAvailable = area.Height - measureHeight;
+            var extraTextHeight = area.Height - measureHeight;
             // Capped so the window never grows past the screen's working area; if Height already
             // exceeds it, the cap is negative and nothing grows.
-            var heightToAdd = Math.Min(Math.Ceiling(textAreaAvailable), WorkAreaHeight() - Height);
+            var heightToAdd = Math.Min(Math.Ceiling(extraTextHeight), WorkAreaHeight() - Height);
             if (heightToAdd <= 0) 
             {
                 return;
@@ -110,7 +110,7 @@ namespace Launcher
                 if (s != null && s.Scaling > 0) 
                 {
                     var area = s.WorkingArea;
-                    return (double) area.Height / s.Scaling;
+                    return area.Height / s.Scaling;
                 }
             }
             catch (Exception) 

@@ -35,9 +35,7 @@ class SecureStringManager
         byte[] cipherTextBytes = memoryStream.ToArray();
         memoryStream.Close();
         cryptoStream.Close();
-        string cipherText = Convert.ToBase64String(cipherTextBytes);
-
-        return cipherText;
+        return Convert.ToBase64String(cipherTextBytes);
     }
 
     /// <summary>

@@ -52,11 +52,10 @@ internal static class SelfTest
             Render(log, folder, "AdvancedWindow", () =>
             {
                 advanced = new AdvancedWindow();
-                AdvancedWindow created = advanced;
                 var size = new Size(advanced.Width, advanced.Height);
                 advanced.Measure(size);
                 advanced.Arrange(new Rect(size));
-                if (!PumpUntil(() => created.GamePanel.Children.Count > 0, TimeSpan.FromSeconds(10)))
+                if (!PumpUntil(() => advanced.GamePanel.Children.Count > 0, TimeSpan.FromSeconds(10)))
                 {
                     throw new InvalidOperationException("AdvancedWindow: no setting rows after Loaded");
                 }
@@ -150,7 +149,7 @@ internal static class SelfTest
     static void Render(StringBuilder log, string folder, string name, Func<Window> create)
     {
         Window window = create();
-        Visual content = ((ContentControl)window).Content as Visual;
+        Visual content = window.Content as Visual;
         // render the content fully opaque
         if (content != null)
         {
@@ -208,12 +207,12 @@ internal static class SelfTest
         }
         using (var bitmap = new WriteableBitmap(pixels, new Vector(96, 96), PixelFormats.Bgra8888, AlphaFormat.Opaque))
         {
-            using (var lk = bitmap.Lock())
+            using (var locked = bitmap.Lock())
             {
                 for (int y = 0; y < pixels.Height; y++)
                 {
                     System.Runtime.InteropServices.Marshal.Copy(octets, y * pixels.Width * 4,
-                        System.IntPtr.Add(lk.Address, y * lk.RowBytes), pixels.Width * 4);
+                        System.IntPtr.Add(locked.Address, y * locked.RowBytes), pixels.Width * 4);
                 }
             }
             bitmap.Save(Path.Combine(folder, name + "_shape.png"));

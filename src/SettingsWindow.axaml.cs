@@ -268,9 +268,7 @@ namespace Launcher
 				TunnelTypesBox.SelectedItem = tunnelType != null ? tunnelType : Properties.Settings.Default.TunnelTypeDefault;
 
 				string graphicLevel = GameRegistry.ReadText("GraphicLevel");
-				// The nested assignment sets the default first, then the outer assignment sets it
-				// again; both paths select the same value.
-				GraphicLevelsBox.SelectedItem = graphicLevel != null ? graphicLevel : GraphicLevelsBox.SelectedItem = Properties.Settings.Default.GraphicsLevelDefault;
+				GraphicLevelsBox.SelectedItem = graphicLevel != null ? graphicLevel : Properties.Settings.Default.GraphicsLevelDefault;
 
 				string gameInterface = GameRegistry.ReadText("Interface");
 				if (null != gameInterface)

@@ -88,7 +88,7 @@ namespace Launcher.Controls
             double[] drawnWidths = new double[] { sourceEndWidth*multiplier, stretchedCenterWidth, sourceCenterWidth*multiplier, stretchedCenterWidth, sourceEndWidth*multiplier };
             // Converts pixel offsets into the image's Size units. Source rectangles are given in
             // those units, not in pixels.
-            double dpi = (double)Source.Size.Width / (double)source.PixelSize.Width;
+            double unitsPerPixel = Source.Size.Width / source.PixelSize.Width;
 
             // Content to fill needs to be snapped to the screen for which scale we're drawing.
             TopLevel? topLevel = TopLevel.GetTopLevel(this);
@@ -109,7 +109,7 @@ namespace Launcher.Controls
                 // rather than drawn.
                 if (sourceWidths[i] > 0 && destRight > xOffset)
                 {
-                    Rect sourceRect = new Rect((double)sourceX*dpi, 0, (double)sourceWidths[i]*dpi, Source.Size.Height);
+                    Rect sourceRect = new Rect(sourceX*unitsPerPixel, 0, sourceWidths[i]*unitsPerPixel, Source.Size.Height);
                     Rect destRect = new Rect(xOffset, 0, destRight-xOffset, bounds.Height);
                     context.DrawImage(source, sourceRect, destRect);
                 }
