@@ -51,7 +51,7 @@ public class ProcessTests
     }
 
     [Fact]
-    public void J1_J10_SecondStartActivatesTheFirstAndTheCloseButtonExitsThroughAppExit()
+    public void SecondStartActivatesTheFirstAndTheCloseButtonExitsThroughAppExit()
     {
         string data = NewDataFolder();
         string log = Path.Combine(data, "xMU", "Launcher.log");
@@ -88,7 +88,7 @@ public class ProcessTests
     }
 
     [Fact]
-    public void J12_OptionsButtonOpensAndClosesTheSettingsWindow()
+    public void OptionsButtonOpensAndClosesTheSettingsWindow()
     {
         string data = NewDataFolder();
         Directory.CreateDirectory(Path.Combine(data, "xMU"));
@@ -112,7 +112,7 @@ public class ProcessTests
     }
 
     [Fact]
-    public void J20_SelfTestRendersEveryWindowAndExitsWithZero()
+    public void SelfTestRendersEveryWindowAndExitsWithZero()
     {
         string data = NewDataFolder();
         string output = Path.Combine(data, "selftest");

@@ -35,7 +35,7 @@ public class SettingsTests
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
-    public void J12_SettingsWindowSelectsStoredValuesSavesThemCancelKeepsThemAndPingsEachTunnel()
+    public void SettingsWindowSelectsStoredValuesSavesThemCancelKeepsThemAndPingsEachTunnel()
     {
         TestSupport.InstalledGameFolder();
         GameRegistry.WriteDword("Resolution", 3);
@@ -86,7 +86,7 @@ public class SettingsTests
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
-    public void J12_ListKeepsTheIndexOfTheSelectedEntryWhenItsItemsChange()
+    public void ListKeepsTheIndexOfTheSelectedEntryWhenItsItemsChange()
     {
         var list = new RoundedComboBox();
         list.Items.Add("Germany");
@@ -99,7 +99,7 @@ public class SettingsTests
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
-    public void J13_ProxyWindowsKeepTheirValuesForSaveAndCancelReturnsToThePreviousType()
+    public void ProxyWindowsKeepTheirValuesForSaveAndCancelReturnsToThePreviousType()
     {
         TestSupport.InstalledGameFolder();
         var window = OpenSettings();
@@ -157,7 +157,7 @@ public class SettingsTests
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
-    public void J14_AdvancedWindowShowsStoredRowsWithHelpAndSavesOnlyChangedRows()
+    public void AdvancedWindowShowsStoredRowsWithHelpAndSavesOnlyChangedRows()
     {
         string folder = TestSupport.InstalledGameFolder();
         GameRegistry.WriteDword("TextureCompression", 0);
@@ -184,7 +184,7 @@ public class SettingsTests
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
-    public void J14_PerVersionRowsAreOffWithoutAClientVersion()
+    public void PerVersionRowsAreOffWithoutAClientVersion()
     {
         TestSupport.NewGameFolder();
         var window = OpenAdvanced();
@@ -195,7 +195,7 @@ public class SettingsTests
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
-    public void J15_LowRamPresetWritesItsValuesSaysWhatChangedAndTheSettingsWindowShowsThem()
+    public void LowRamPresetWritesItsValuesSaysWhatChangedAndTheSettingsWindowShowsThem()
     {
         string folder = TestSupport.InstalledGameFolder();
         GameRegistry.WriteString("Graphics", "OpenGL");
@@ -220,7 +220,7 @@ public class SettingsTests
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
-    public void J15_DefaultPresetKeepsShadersAndNamesPerVersionRowsItCouldNotReset()
+    public void DefaultPresetKeepsShadersAndNamesPerVersionRowsItCouldNotReset()
     {
         TestSupport.NewGameFolder();
         GameRegistry.WriteDword("Shaders", 0);

@@ -21,7 +21,7 @@ namespace Launcher.Tests;
 public class StartTests
 {
     [Avalonia.Headless.XUnit.AvaloniaFact]
-    public void J1_MainWindowFadesInAndWritesTheLog()
+    public void MainWindowFadesInAndWritesTheLog()
     {
         string folder = TestSupport.NewGameFolder();
         var window = new MainWindow();
@@ -32,7 +32,7 @@ public class StartTests
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
-    public void J2_ServerStatusIsOnlineWithAListenerAndOfflineWithout()
+    public void ServerStatusIsOnlineWithAListenerAndOfflineWithout()
     {
         TestSupport.NewGameFolder();
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -49,7 +49,7 @@ public class StartTests
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
-    public void J3_DiscordButtonShowsThePresenceCountOfTheWidget()
+    public void DiscordButtonShowsThePresenceCountOfTheWidget()
     {
         TestSupport.NewGameFolder();
         var window = new MainWindow();
@@ -62,7 +62,7 @@ public class StartTests
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
-    public void J4_ButtonsAndNewsCardsOpenTheirLinksInTheBrowser()
+    public void ButtonsAndNewsCardsOpenTheirLinksInTheBrowser()
     {
         string folder = TestSupport.NewGameFolder();
         string bin = Path.Combine(folder, "bin");
@@ -101,7 +101,7 @@ public class StartTests
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
-    public void J5_WindowModeIsStoredAndShownAtTheNextStart()
+    public void WindowModeIsStoredAndShownAtTheNextStart()
     {
         TestSupport.InstalledGameFolder();
         var first = new MainWindow();
@@ -118,7 +118,7 @@ public class StartTests
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
-    public void J10_MinimiseButtonMinimisesTheWindow()
+    public void MinimiseButtonMinimisesTheWindow()
     {
         TestSupport.NewGameFolder();
         var window = new MainWindow();
@@ -131,7 +131,7 @@ public class StartTests
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
-    public void J11_VersionLabelShowsMajorAndMinorOfTheClientsVersionMark()
+    public void VersionLabelShowsMajorAndMinorOfTheClientsVersionMark()
     {
         TestSupport.InstalledGameFolder();
         var window = new MainWindow();
@@ -140,7 +140,7 @@ public class StartTests
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
-    public void J19_MessageWindowGrowsToFitItsTextAndClosesWithAFade()
+    public void MessageWindowGrowsToFitItsTextAndClosesWithAFade()
     {
         TestSupport.NewGameFolder();
         var owner = new Window();
@@ -158,7 +158,7 @@ public class StartTests
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
-    public void J19_MessageBoxBeforeTheAppRunsGoesToStandardError()
+    public void MessageBoxBeforeTheAppRunsGoesToStandardError()
     {
         TestSupport.NewGameFolder();
         var error = new StringWriter();

@@ -33,7 +33,7 @@ public class UpdaterTests
     private static void Press(MainWindow window) => window.StartGameButton.RaiseEvent(new RoutedEventArgs(WideImageButton.ClickEvent));
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
-    public void J6_DownloadGoesOnAfterAnInterruptionPausesContinuesAndEndsWithStartGame()
+    public void DownloadGoesOnAfterAnInterruptionPausesContinuesAndEndsWithStartGame()
     {
         using var server = Server();
         string folder = TestSupport.NewGameFolder();
@@ -64,7 +64,7 @@ public class UpdaterTests
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
-    public void J7_StartGameDownloadsTheChangedFileThenStartsTheClient()
+    public void StartGameDownloadsTheChangedFileThenStartsTheClient()
     {
         using var server = Server();
         string folder = TestSupport.InstalledGameFolder();
@@ -77,7 +77,7 @@ public class UpdaterTests
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
-    public void J8_PrecheckCountsTheFilesToUpdateOrSaysTheGameIsUpToDate()
+    public void PrecheckCountsTheFilesToUpdateOrSaysTheGameIsUpToDate()
     {
         using var server = Server();
         string folder = TestSupport.InstalledGameFolder();
@@ -93,7 +93,7 @@ public class UpdaterTests
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
-    public void J9_LauncherUpdateIsDownloadedAndTheAskedDownloadGoesOnAfterTheRestartWithoutIt()
+    public void LauncherUpdateIsDownloadedAndTheAskedDownloadGoesOnAfterTheRestartWithoutIt()
     {
         using var server = Server();
         string folder = TestSupport.NewGameFolder();
@@ -126,7 +126,7 @@ public class UpdaterTests
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
-    public void J16_RepairWindowShowsRunningCopiesAndTheReinstallRestoresDamagedFiles()
+    public void RepairWindowShowsRunningCopiesAndTheReinstallRestoresDamagedFiles()
     {
         using var server = Server();
         string folder = TestSupport.InstalledGameFolder();
