@@ -339,7 +339,7 @@ namespace Launcher
                 return true;
             }
 
-            return usesGameApp && imagePath.EndsWith("/xMU.app/Contents/MacOS/" + ExeName, StringComparison.Ordinal);
+            return usesGameApp && imagePath.EndsWith("/" + GameAppName + "/Contents/MacOS/" + ExeName, StringComparison.Ordinal);
         }
 
         /// <summary>
